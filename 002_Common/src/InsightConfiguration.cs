@@ -22,7 +22,7 @@ namespace Common
             __LastDiskSenseChoice = DiskSenseChoice.USB;
 
             string exeFile = Assembly.GetExecutingAssembly().CodeBase;
-            exeFile = exeFile.Replace(@"file:///", "");
+            exeFile = new Uri(exeFile).LocalPath;
             __FilePath = System.IO.Path.GetDirectoryName(exeFile) + @"\" + CONFIG_FILE_NAME;
         }
 

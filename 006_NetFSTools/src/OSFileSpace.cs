@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using ATADevices.Information;
 using Common;
 using System.Runtime.InteropServices;
 namespace NetFSTools

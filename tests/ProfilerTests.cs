@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    public class ProfilerTests
+    {
+        [Fact]
+        public void DumpReportWritesALinePerOperation()
+        {
+            Profiler.Profiler.Start("read");
+            Profiler.Profiler.Stop("read");
+            Profiler.Profiler.Start("read");
+            Profiler.Profiler.Stop("read");
+            Profiler.Profiler.DumpReport();
+            string report = File.ReadAllText("profiling.log");
+            Assert.Contains("read", report);
+            Assert.Throws<KeyNotFoundException>(() => Profiler.Profiler.Stop("read"));
+        }
+    }
+}
