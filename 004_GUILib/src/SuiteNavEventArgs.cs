@@ -1,0 +1,11 @@
+using System;
+
+namespace GUILib
+{
+    /// <summary>
+    /// Arguments of SuiteNavEvent; they carry no data.
+    /// </summary>
+    public class SuiteNavEventArgs : EventArgs
+    {
+    }
+}
