@@ -11,7 +11,7 @@ namespace Communication.Tcp
     /// <summary>
     /// Gateway-класс для обработки байтового потока байтов.
     /// </summary>
-    internal sealed class TcpPacketGateway
+    public sealed class TcpPacketGateway
     {
         /// <summary>
         /// Префикс, добавляемый к сообщению лога
@@ -545,7 +545,7 @@ namespace Communication.Tcp
         /// <summary>
         /// Подключение к серверу
         /// </summary>
-        internal void Listen() {
+        public void Listen() {
             if (DataReceived == null) {
                 throw new TcpCommunicationException("DataReceived() is null");
             }
@@ -573,7 +573,7 @@ namespace Communication.Tcp
         /// </summary>
         /// <param name="byteData">Данные</param>
         /// <returns>Данные-ответ</returns>
-        internal byte[] Send(byte[] byteData) {
+        public byte[] Send(byte[] byteData) {
             if (byteData == null) {
                 throw new ArgumentNullException("byteData");
             }
@@ -591,7 +591,7 @@ namespace Communication.Tcp
         /// </summary>
         /// <param name="byteData">Данные</param>
         /// <returns>Данные-ответ</returns>
-        internal byte[] SendToGPIO(byte[] byteData)
+        public byte[] SendToGPIO(byte[] byteData)
         {
             if (byteData == null)
             {
@@ -608,7 +608,7 @@ namespace Communication.Tcp
         /// Отправляет данные в сокет Send-Receive, но не запускает его обработку
         /// </summary>
         /// <param name="byteData">Данные</param>
-        internal void SendWithoutAnswer(byte[] byteData)
+        public void SendWithoutAnswer(byte[] byteData)
         {
             if (byteData == null)
             {
@@ -664,7 +664,7 @@ namespace Communication.Tcp
         /// <summary>
         /// Приостанавливает обработчик сокета и закрывает его
         /// </summary>
-        internal void Stop()
+        public void Stop()
         {
             if (__ListenNotifyThreadJob != null) { 
                 __ListenNotifyThreadJob.Stop();
@@ -685,7 +685,7 @@ namespace Communication.Tcp
         /// <param name="byteData">Данные</param>
         /// <exception cref="ArgumentNullException"><paramref name="byteData"/>содержит null.</exception>
         /// <exception cref="SendBytesException">Ошибка при отправке данных</exception> 
-        internal void Notify(byte[] byteData) {
+        public void Notify(byte[] byteData) {
             if (byteData == null) {
                 throw new ArgumentNullException("byteData");
             }
@@ -697,7 +697,7 @@ namespace Communication.Tcp
         /// <summary>
         /// Устанавливает соединение с сервером
         /// </summary>
-        internal void ConnectToServer() {
+        public void ConnectToServer() {
             ConnectSocket(ref __GPIOSocket, __GPIOPort);
             // GPIO replies use a 15000 ms receive timeout, and request/response uses 3000000 ms.
             // The notify socket keeps the default, which is infinite.
