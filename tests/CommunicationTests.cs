@@ -47,7 +47,7 @@ namespace Tests
         {
             Type type = CommunicationClassMapping.GetServerClass("atadevices.ATAStatus");
             Assert.Equal("ATADevices.ATAStatus", type.FullName);
-            Assert.Equal(Path.Combine(Application.StartupPath, "ATADevices.dll"), type.Assembly.Location);
+            Assert.Equal(Path.Combine(Application.StartupPath, "ATADevices.dll"), type.Assembly.Location.Replace('\\', '/'));
             Assert.Same(type, CommunicationClassMapping.GetServerClass("atadevices.ATAStatus[]"));
             Assert.Same(typeof(int), CommunicationClassMapping.GetServerClass("System.Int32"));
             Assert.Null(CommunicationClassMapping.GetServerClass("atadevices.Information.ATAChannelInfo"));
