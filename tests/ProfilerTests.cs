@@ -14,9 +14,12 @@ namespace Tests
             Profiler.Profiler.Stop("read");
             Profiler.Profiler.Start("read");
             Profiler.Profiler.Stop("read");
+            Profiler.Profiler.Start("seek");
+            Profiler.Profiler.Stop("seek");
             Profiler.Profiler.DumpReport();
             string report = File.ReadAllText("profiling.log");
-            Assert.Contains("read", report);
+            Assert.Contains("\nread, 2, ", report);
+            Assert.Contains("\nseek, 1, ", report);
             Assert.Throws<KeyNotFoundException>(() => Profiler.Profiler.Stop("read"));
         }
     }

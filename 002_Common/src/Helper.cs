@@ -109,7 +109,7 @@ namespace Common
                     }
                 }
             }
-            catch (PingException)
+            catch (Exception e) when (e is PingException || e is System.Net.Sockets.SocketException)
             {
                 //no internet available
             }
