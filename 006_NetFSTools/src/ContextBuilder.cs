@@ -193,7 +193,7 @@ namespace NetFSTools
             lock (__StateLock)
             {
                 __CurrentJob = Job;
-                if (State == ManageableThreadJobState.jsPaused)
+                if (State == ManageableThreadJobState.Paused)
                     __CurrentJob.Pause();
                 if (IsStopping)
                     __CurrentJob.Stop();
@@ -209,7 +209,7 @@ namespace NetFSTools
             lock (__StateLock)
             {
                 __CurrentJob = Job;
-                if (State == ManageableThreadJobState.jsPaused)
+                if (State == ManageableThreadJobState.Paused)
                     __CurrentJob.Pause();
                 if (IsStopping)
                     __CurrentJob.Stop();

@@ -306,7 +306,7 @@ namespace NetFSTools
 						// imply opening incorrect drive and overloading small driver such
 						// as floppy drive
 					
-						if (Validator.Validate(DummySegment, this, ref Dummy) != EStructureValidationStatus.Wrong)
+						if (Validator.Validate(DummySegment, this, ref Dummy) != EStructureValidationStatus.Invalid)
 							if (Quality < 255)
 								Quality++;
 					}
@@ -343,7 +343,7 @@ namespace NetFSTools
 							__Space.ReadData((ulong)Structure.Sector * __SectorSize, __SectorSize, DummySegment);
 							FSStructureValidator Validator = __Validators[Structure.ValidatorIndex];
 
-							if (Validator.Validate(DummySegment, this, ref Dummy) != EStructureValidationStatus.Wrong)
+							if (Validator.Validate(DummySegment, this, ref Dummy) != EStructureValidationStatus.Invalid)
 								if (Quality < 255)
 									Quality++;
 						}

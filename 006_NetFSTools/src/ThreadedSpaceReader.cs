@@ -114,9 +114,10 @@ namespace NetFSTools
                     buf = (Segment)__FreeBuffers.Dequeue();
                 }
                 
-                // Null comes only from the stop path, since the constructor queues real segments.
+                // Null comes from the stop path (seen at the loop head) or when no buffer came back
+                // within the queue's short wait.
                 if (buf == null)
-                    break;
+                    continue;
 
                 uint ReadSize = (uint)buf.Size;
                 // The last chunk can be shorter than a buffer. For example, with a 1000-byte space
@@ -155,7 +156,7 @@ namespace NetFSTools
                 __CurrentReaderPosition += ReadSize;
                 SyncronizedCall(OnReaderProgress, this, __CurrentReaderPosition);
             }
-            // Once set, DequeueReadyBuffer returns null, even if filled buffers are still queued.
+            // ReadComplete reports true once this is set and the consumer has taken every buffer.
             __ReadComplete = true;
         }
         #endregion
@@ -164,7 +165,7 @@ namespace NetFSTools
 
         public bool ReadComplete
         {
-            get { return __ReadComplete; }
+            get { return __ReadComplete && __ReadyBuffers.Count == 0; }
         }
                    
 
@@ -184,17 +185,14 @@ namespace NetFSTools
         }
 
         /// <summary>
-        /// Returns null once reading is complete or where a read failed, so a null does not by
-        /// itself mean the end.
+        /// Returns null when no buffer came within a short wait or where a read failed, so a null
+        /// does not by itself mean the end.
         /// </summary>
         public SpaceReaderQueueElement DequeueReadyBuffer()
         {
             lock (__ReadyBuffers)
             {
-                if (!ReadComplete)
-                    return __ReadyBuffers.Dequeue();
-                else
-                    return null;
+                return __ReadyBuffers.Dequeue();
             }
         }
 

@@ -1,0 +1,47 @@
+#!/usr/bin/env bash
+# Makes the test disk images in tests/images/ (git-ignored) with Debian's tools.
+# Usage: bash tests/make-images.sh NAME...   (one image-making function per NAME)
+set -euo pipefail
+cd "$(dirname "$0")"
+mkdir -p images
+export PATH="$PATH:/usr/sbin:/sbin"
+
+# scan.img: a 54 MiB MBR disk (eleven 5 MiB scanner buffers) with
+#   p1 FAT12 at sector 2048 (8192 sectors), p2 NTFS at 10240 (16384 sectors, holding photo.jpg and
+#   notes.txt), p3 FAT32 at 26624 (73728 sectors); one file signature of each kind planted at
+#   sectors 100 (EXE), 200 (JPEG), 300 (GIF), 400 (RAR), 500 (ZIP), 600 (BMP), 700 (DOC/XLS),
+#   800 (LIB), and a GIF at 110000, in the last read buffer.
+scan_image() {
+    local img=images/scan.img ntfs=images/scan-ntfs.tmp
+    rm -f "$img" "$ntfs"
+    truncate -s 54M "$img"
+    printf 'start=2048,size=8192,type=1\nstart=10240,size=16384,type=7\nstart=26624,size=73728,type=c\n' \
+        | sfdisk -q "$img"
+    mkfs.fat -F 12 -n SCANFAT12 --invariant --offset=2048 "$img" 4096 >/dev/null 2>&1
+    mkfs.fat -F 32 -s 1 -n SCANFAT32 --invariant --offset=26624 "$img" 36864 >/dev/null 2>&1
+    truncate -s 8M "$ntfs"
+    mkntfs -q -F -Q -s 512 -c 4096 -p 10240 -H 255 -S 63 "$ntfs" 2>/dev/null
+    { printf '\xff\xd8\xff\xe0\x00\x10JFIF\x00'; head -c 8000 /dev/zero | tr '\0' 'j'; } > images/photo.jpg
+    printf 'scan test\n' > images/notes.txt
+    ntfscp -q "$ntfs" images/photo.jpg photo.jpg
+    ntfscp -q "$ntfs" images/notes.txt notes.txt
+    dd if="$ntfs" of="$img" bs=512 seek=10240 conv=notrunc status=none
+    rm -f "$ntfs" images/photo.jpg images/notes.txt
+    plant() { printf "$2" | dd of="$img" bs=512 seek="$1" conv=notrunc status=none; }
+    plant 100 'MZ'
+    plant 200 '\xff\xd8\xff\xe0\x00\x10JFIF'
+    plant 300 'GIF89a'
+    plant 400 'Rar!\x1a\x07'
+    plant 500 'PK\x03\x04'
+    plant 600 'BM'
+    plant 700 '\xd0\xcf\x11\xe0\xa1\xb1\x1a\xe1'
+    plant 800 '!<arch>\n'
+    plant 110000 'GIF87a'
+}
+
+for name in "$@"; do
+    case "$name" in
+        scan) scan_image ;;
+        *) echo "unknown image: $name" >&2; exit 1 ;;
+    esac
+done
