@@ -225,9 +225,9 @@ namespace NetFSTools
 				if (StartPos >= __LoBufferedBit && StartPos < (__LoBufferedBit + __BufferedBits))
 				{
 					ulong Pos_ = 0;
-					// The buffered segment searches only inside the window. Pos_ is relative to
-					// the window, so __LoBufferedBit is added back.
-					if (__BufferedSegment.FindBitFrom(StartPos - __LoBufferedBit, Value, ref Pos_))
+					// A find past __BufferedBits is stale data of an earlier window. Pos_ is
+					// relative to the window, so __LoBufferedBit is added back.
+					if (__BufferedSegment.FindBitFrom(StartPos - __LoBufferedBit, Value, ref Pos_) && Pos_ < __BufferedBits)
 					{
 						Pos = Pos_ + __LoBufferedBit;
 						return true;
@@ -740,9 +740,9 @@ namespace NetFSTools
 					// We have a LRU window. Read the line from target into it
 					try
 					{
-						// Always read a whole aligned line, so a later hit can serve any cluster
-						// in it.
-						__Target.ReadClusters(CurrentCluster << __LineBits, __ClustersPerLine, __Lines[LRUCacheIndex].LineData);
+						// Always read a whole aligned line, or up to the target's end, so a later
+						// hit can serve any cluster in it.
+						__Target.ReadClusters(CurrentCluster << __LineBits, (uint)Math.Min(__ClustersPerLine, __Target.ClusterCount - (CurrentCluster << __LineBits)), __Lines[LRUCacheIndex].LineData);
 					}
 					catch 
 					{

@@ -253,7 +253,7 @@ namespace NetFSTools
 		{
 			// Direct read without caching anything
 			// Asserting the parameters. This never must happen.
-			SpaceException.AssertParameters(this,StartCluster,ClusterCount,Destination);
+			SpaceException.AssertParameters((IClusterSpace)this,StartCluster,ClusterCount,Destination);
 			if(!ReadDevice(__Handle, StartCluster, ClusterCount, __ClusterSize, Destination.Data))
 			{
 				throw new SpaceIOException(StartCluster, ClusterCount, Marshal.GetLastWin32Error());
@@ -262,7 +262,7 @@ namespace NetFSTools
 		public void WriteClusters(ulong StartCluster, uint ClusterCount, Segment DataToWrite)
 		{
 			// Asserting the parameters. This never must happen.
-			SpaceException.AssertParameters(this,StartCluster,ClusterCount,DataToWrite);
+			SpaceException.AssertParameters((IClusterSpace)this,StartCluster,ClusterCount,DataToWrite);
 			if(!WriteDevice(__Handle, StartCluster, ClusterCount, __ClusterSize, DataToWrite.Data))
 			{
 				throw new SpaceIOException(StartCluster, ClusterCount,Marshal.GetLastWin32Error());

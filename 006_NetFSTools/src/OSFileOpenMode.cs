@@ -1,0 +1,11 @@
+namespace NetFSTools
+{
+	/// <summary>
+	/// How OSFileSpace opens its file or device.
+	/// </summary>
+	public enum OSFileOpenMode
+	{
+		omReadOnly,
+		omReadWrite
+	}
+}
