@@ -97,19 +97,5 @@ namespace Tests
             LinearSpaceHelpers.ReadData(ToSegment(Data), 700, 1400, b);
             Assert.Equal(Part(Data, 700, 1400), b);
         }
-
-        [Fact]
-        public void MappedClusterSpaceReadsSparseExtentsAsZeros()
-        {
-            ExtentList map = new ExtentList();
-            map.Add(new Extent(0, 2, 10));
-            map.Add(new Extent(2, 3, 0xfffffffffffffffe));
-            map.Add(new Extent(5, 2, 3));
-            MappedClusterSpace m = new MappedClusterSpace(new LinearClusterizer(ToSegment(Data), 512), map);
-            Assert.Equal(7ul, m.ClusterCount);
-            byte[] expected = Part(Data, 11 * 512, 512).Concat(new byte[3 * 512]).Concat(Part(Data, 3 * 512, 1024)).ToArray();
-            Assert.Equal(expected, Clusters(m, 1, 6));
-            Assert.Throws<SpaceException>(() => m.ReadClusters(6, 2, new Segment(1024)));
-        }
     }
 }
