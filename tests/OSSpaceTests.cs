@@ -7,7 +7,7 @@ using Common;
 using Mono.Unix;
 using NetFSTools;
 using Xunit;
-using static Tests.SpaceTests;
+using static Tests.NetFSSpaceTests;
 
 namespace Tests
 {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class SpaceTests
+    public class NetFSSpaceTests
     {
         internal static byte[] RandomBytes(int Count, int Seed)
         {
