@@ -82,16 +82,17 @@ namespace NetFSTools
         {
             // Both '/' and '\\' count as separators. The loop creates every directory before the
             // last segment, and never a directory for the last segment, which is the file name.
-            // For "C:\\out\\a\\f.txt" it creates "C:", then "C:\\out", then "C:\\out\\a".
+            // For "C:\\out\\a\\f.txt" it creates "C:", then "C:\\out", then "C:\\out\\a". The empty
+            // first segment of an absolute "/out/f.txt" is skipped.
             String[] ItemNames = FileName.Split(new char[] { '/', '\\' });
             String Path = ItemNames[0];
-            if (!Directory.Exists(Path))
+            if (Path != "" && !Directory.Exists(Path))
             {
                 Directory.CreateDirectory(Path);
             }
             for (int i = 1; i < ItemNames.Length; i++)
             {
-                if (!Directory.Exists(Path))
+                if (Path != "" && !Directory.Exists(Path))
                 {
                     Directory.CreateDirectory(Path);
                 }

@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using NetFSTools;
+using Xunit;
+
+namespace Tests
+{
+    public class RecoverTests
+    {
+        // recover.img (tests/make-images.sh): one NTFS partition at sector 2048, 16384 sectors.
+        static string Images
+        {
+            get
+            {
+                string Dir = AppContext.BaseDirectory;
+                while (!File.Exists(Path.Combine(Dir, "tests", "make-images.sh")))
+                    Dir = Path.GetDirectoryName(Dir.TrimEnd('/'));
+                string Images = Path.Combine(Dir, "tests", "images");
+                lock (typeof(RecoverTests))
+                    if (!File.Exists(Path.Combine(Images, "recover.img")))
+                        Process.Start("bash", Path.Combine(Dir, "tests", "make-images.sh") + " recover").WaitForExit();
+                return Images;
+            }
+        }
+
+        static byte[] Original(string Name)
+        {
+            return File.ReadAllBytes(Path.Combine(Images, "recover", Name));
+        }
+
+        static string TempDir()
+        {
+            string D = Path.Combine(Path.GetTempPath(), "recover-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(D);
+            return D;
+        }
+
+        // Scans the image for MFT records and builds the block of its NTFS partition.
+        static FileSystemBlock ScanAndBuild(string Image, PartitionInfo Partition = null)
+        {
+            OSFileSpace Disk = new OSFileSpace(Image, OSFileOpenMode.omReadOnly, 512);
+            FSScannerContext Context = new FSScannerContext(Disk, 512);
+            FSScanner Scanner = new FSScanner(Context, 0);
+            Scanner.RegisterStructureValidator(new MFTRecordValidator());
+            Scanner.Start();
+            Scanner.WaitCompletion();
+            return new NTFSBlockBuilder(new ScannerMFTEnumerator(Context, 512))
+                .Build(Disk, Partition ?? PartitionTable.EnumPartitions(Disk).First());
+        }
+
+        class Outcome
+        {
+            public List<string> Ok = new List<string>();
+            public List<Tuple<string, string, Exception>> Errors = new List<Tuple<string, string, Exception>>();
+        }
+
+        // Runs a RecoverJob into Folder; SelectOnly null recovers all, otherwise only the named items.
+        static Outcome Recover(FileSystemBlock Block, string Folder, string[] SelectOnly = null, bool StopAfterFirst = false)
+        {
+            Outcome R = new Outcome();
+            RecoverJob Job = new RecoverJob(0);
+            RecoverJob.RecoverConfiguration Config;
+            if (SelectOnly == null)
+                Config = new RecoverJob.RecoverAllAutoConfiguration(Block, Job);
+            else
+            {
+                Config = new RecoverJob.UserSelectedFilesConfiguration(Block, Job);
+                foreach (FSFileItem It in Block.EnumFileItems())
+                    It.IsUserSelected = SelectOnly.Contains(It.Name);
+            }
+            Config.RecoverFolderName = Folder;
+            Job.OnRecoverFileOk += (S, B, Item, Name) =>
+            {
+                R.Ok.Add(((FSFileItem)Item).Name);
+                if (StopAfterFirst)
+                    S.Stop();
+            };
+            Job.OnRecoverFileError += (S, B, Item, Name, E) => R.Errors.Add(Tuple.Create(((FSFileItem)Item).Name, Name, E));
+            Job.Start(Block, Config);
+            Job.WaitCompletion();
+            return R;
+        }
+
+        static FSFileItem Item(FileSystemBlock Block, string Name)
+        {
+            return Block.EnumFileItems().First(I => I.Name == Name);
+        }
+
+        static readonly string[] UserFiles = { "small.txt", "big.bin", "mid.bin", "hole.bin", "frag.bin", "a..b" };
+
+        [Fact]
+        public void BuilderFillsTheBlockOfTheNTFSPartition()
+        {
+            FileSystemBlock Block = ScanAndBuild(Path.Combine(Images, "recover.img"));
+
+            Assert.IsType<NTFSProvider>(Block.Provider);
+            Assert.Equal(512u, Block.DiskSpace.ClusterSize);
+            Assert.Equal(2048ul, Block.PartitionInfo.StartingSector);
+            Assert.Equal(16384ul, Block.PartitionSpace.ClusterCount);
+            Assert.Equal(4096u, Block.ClusterSpace.ClusterSize);
+            Assert.Equal(2048ul, Block.ClusterSpace.ClusterCount);
+            foreach (string Name in UserFiles)
+                Assert.Equal((ulong)Original(Name).Length, Item(Block, Name).SizeValue);
+            Assert.Equal(5ul, Item(Block, "...").SizeValue);
+            Assert.Contains(Block.EnumFileItems(), I => I.Name == "$MFT");
+            // Directories have no $DATA, so they give no item.
+            Assert.DoesNotContain(Block.EnumFileItems(), I => I.Name == "." || I.Name == "$Extend");
+            Assert.All(Block.EnumFileItems(), I => Assert.Equal("", I.StreamName));
+            Assert.Equal("/small.txt", Block.NodePath(Item(Block, "small.txt"), ':'));
+        }
+
+        [Fact]
+        public void RecoverAllWritesEveryFileAndRefusesParentSegments()
+        {
+            FileSystemBlock Block = ScanAndBuild(Path.Combine(Images, "recover.img"));
+            // frag.bin is the fragmented one.
+            Assert.True(((NTFSProvider)Block.Provider).GetFileMapping(Item(Block, "frag.bin"), Block).FragmentCount > 1);
+            string Folder = TempDir();
+
+            Outcome R = Recover(Block, Folder);
+
+            foreach (string Name in UserFiles)
+                Assert.Equal(Original(Name), File.ReadAllBytes(Path.Combine(Folder, Name)));
+            Assert.Equal(Block.EnumFileItems().Where(I => I.Name != "...").Select(I => I.Name), R.Ok);
+            // "/..." is a parent reference: no target name is made for it.
+            Tuple<string, string, Exception> Error = Assert.Single(R.Errors);
+            Assert.Equal("...", Error.Item1);
+            Assert.Null(Error.Item2);
+            Assert.IsType<IOException>(Error.Item3);
+        }
+
+        [Fact]
+        public void UserSelectedRecoversOnlySelectedItemsAndStopEndsBetweenFiles()
+        {
+            FileSystemBlock Block = ScanAndBuild(Path.Combine(Images, "recover.img"));
+            string Folder = TempDir();
+
+            Outcome R = Recover(Block, Folder, new[] { "small.txt", "big.bin" });
+
+            Assert.Equal(new[] { "big.bin", "small.txt" }, Directory.GetFiles(Folder).Select(Path.GetFileName).OrderBy(N => N));
+            Assert.Equal(Original("big.bin"), File.ReadAllBytes(Path.Combine(Folder, "big.bin")));
+            Assert.Empty(R.Errors);
+
+            string Stopped = TempDir();
+            R = Recover(Block, Stopped, null, true);
+            Assert.Single(R.Ok);
+            Assert.Single(Directory.GetFiles(Stopped));
+        }
+
+        [Fact]
+        public void UnreadableDataRaisesErrorAndDeletesThePartialFile()
+        {
+            // A partition of half the volume: frag.bin's second fragment lies past its end.
+            PartitionInfo Half = new PartitionInfo { StartingSector = 2048, SectorCount = 8192, PartitionType = EPartitionType.NTFSPartition };
+            FileSystemBlock Block = ScanAndBuild(Path.Combine(Images, "recover.img"), Half);
+            string Folder = TempDir();
+
+            Outcome R = Recover(Block, Folder, new[] { "frag.bin", "small.txt" });
+
+            Assert.Equal(new[] { "small.txt" }, R.Ok);
+            Tuple<string, string, Exception> Error = Assert.Single(R.Errors);
+            Assert.Equal(Folder + "/frag.bin", Error.Item2);
+            Assert.False(File.Exists(Error.Item2));
+        }
+
+        [Fact]
+        public void DeletedFileIsRecovered()
+        {
+            // Clears the in-use flag (offset 0x16) of mid.bin's MFT record in a copy of the image.
+            byte[] Disk = File.ReadAllBytes(Path.Combine(Images, "recover.img"));
+            byte[] Name = Encoding.Unicode.GetBytes("mid.bin");
+            int Patched = 0;
+            for (int Off = 0; Off + Name.Length < Disk.Length; Off++)
+            {
+                int N = 0;
+                while (N < Name.Length && Disk[Off + N] == Name[N])
+                    N++;
+                if (N < Name.Length)
+                    continue;
+                int Record = Off / 1024 * 1024;
+                if (Encoding.ASCII.GetString(Disk, Record, 4) == "FILE" && Disk[Record + 0x16] == 1)
+                {
+                    Disk[Record + 0x16] = 0;
+                    Patched++;
+                }
+            }
+            Assert.Equal(1, Patched);
+            string Image = Path.Combine(TempDir(), "deleted.img");
+            File.WriteAllBytes(Image, Disk);
+
+            FileSystemBlock Block = ScanAndBuild(Image);
+            string Folder = TempDir();
+            Outcome R = Recover(Block, Folder, new[] { "mid.bin" });
+
+            Assert.Equal(new[] { "mid.bin" }, R.Ok);
+            Assert.Equal(Original("mid.bin"), File.ReadAllBytes(Path.Combine(Folder, "mid.bin")));
+        }
+    }
+}
