@@ -118,7 +118,7 @@ namespace Tests
         {
             FileSystemBlock Block = ScanAndBuild(Path.Combine(Images, "recover.img"));
             // frag.bin is the fragmented one.
-            Assert.True(((NTFSProvider)Block.Provider).GetFileMapping(Item(Block, "frag.bin"), Block).FragmentCount > 1);
+            Assert.True(((NTFSProvider)Block.Provider).GetFileMapping(Item(Block, "frag.bin"), Block).Count > 1);
             string Folder = TempDir();
 
             Outcome R = Recover(Block, Folder);
