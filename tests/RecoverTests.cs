@@ -9,8 +9,16 @@ using Xunit;
 
 namespace Tests
 {
-    public class RecoverTests
+    public class RecoverTests : IDisposable
     {
+        List<string> __TempDirs = new List<string>();
+
+        public void Dispose()
+        {
+            foreach (string D in __TempDirs)
+                Directory.Delete(D, true);
+        }
+
         // recover.img (tests/make-images.sh): one NTFS partition at sector 2048, 16384 sectors.
         static string Images
         {
@@ -32,10 +40,11 @@ namespace Tests
             return File.ReadAllBytes(Path.Combine(Images, "recover", Name));
         }
 
-        static string TempDir()
+        string TempDir()
         {
             string D = Path.Combine(Path.GetTempPath(), "recover-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(D);
+            __TempDirs.Add(D);
             return D;
         }
 
