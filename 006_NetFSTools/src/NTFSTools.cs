@@ -528,9 +528,9 @@ namespace NetFSTools
 				// Verify cluster count == valid cluster count
 				if (this.FATClusters >= 0xff5 && this.FATClusters < 0xfff5)
 				{
-					// Besides the cluster range, the byte at offset 66 must equal 41. Even when it
-					// does, the result stays LooksLike, not Valid.
-					if (Marshal.ReadByte(Data.Data, 66) == 41)
+					// Besides the cluster range, the extended boot signature at offset 38 must equal
+					// 41. Even when it does, the result stays LooksLike, not Valid.
+					if (Marshal.ReadByte(Data.Data, 38) == 41)
 					{
 						return EStructureValidationStatus.LooksLike;
 					}

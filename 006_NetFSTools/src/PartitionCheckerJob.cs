@@ -191,7 +191,7 @@ string.Format("Found partition (type: {2}) at sector {0}. Partition size: {1}. "
                                 __CurrentChecker.Start();
                                 // A pause that came before the child existed is applied to it
                                 // here.
-                                if (State == ManageableThreadJobState.jsPaused)
+                                if (State == ManageableThreadJobState.Paused)
                                     __CurrentChecker.Pause();
                             }
                             
@@ -217,7 +217,7 @@ string.Format("Found partition (type: {2}) at sector {0}. Partition size: {1}. "
                                 __CurrentChecker = new FATCheckerJob(partspace, ReportPeriod);
                                 __CurrentChecker.OnEmit += new EmitSpaceCheckerMessageProc(__CurrentChecker_OnEmit);
                                 __CurrentChecker.Start();
-                                if (State == ManageableThreadJobState.jsPaused)
+                                if (State == ManageableThreadJobState.Paused)
                                     __CurrentChecker.Pause();
                             }
 

@@ -111,10 +111,10 @@ namespace NetFSTools
                         // partition ahead of the logical partitions inside it.
                         yield return (PartitionInfo)pi; // append complete information on the found partition
 
-                        // Under the standard scheme each nested record is addressed from the
-                        // record that holds it, so the base passed along is unused here.
+                        // Link entries in nested records count from the start of this extended
+                        // partition, as under the 0x0F scheme.
                         foreach (PartitionInfo ep in __EnumPartitionsRecursive(DiskSpace, AbsoluteMbrSector + PE.starting_sector,
-                            ExtendedBaseSector, AddressScheme, VisitedSectors))
+                            AbsoluteMbrSector + PE.starting_sector, PartitionAddressScheme.pas0F, VisitedSectors))
                             yield return (PartitionInfo)ep;
                     }
                     else
