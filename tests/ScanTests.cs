@@ -15,10 +15,10 @@ namespace Tests
     /// </summary>
     public class ScannedImage
     {
-        public const uint FAT12Start = 2048, NTFSStart = 10240, FAT32Start = 26624;
+        public const uint FAT12Start = 2048, NTFSStart = 4096, FAT32Start = 36864;
         // Planted signature sectors, in the order of the signature validators in Validators().
         public static readonly uint[] Planted = { 100, 200, 300, 400, 500, 600, 700, 800 };
-        public const uint LastBufferGif = 110000;
+        public const uint LastBufferGif = 114000;
 
         public readonly string ImagePath;
         public readonly byte[] Bytes;
@@ -42,9 +42,7 @@ namespace Tests
 
         public ILinearSpace OpenSpace()
         {
-            Segment s = new Segment((uint)Bytes.Length);
-            Helper.CopyBytesToSegment(Bytes, s);
-            return s;
+            return new OSFileSpace(ImagePath, OSFileOpenMode.omReadOnly, 512);
         }
 
         public static List<FSStructureValidator> Validators()
@@ -153,6 +151,11 @@ namespace Tests
 
             Assert.True(c.Validate() > 0);
             Assert.Equal(0, new FSScannerContext(c.Space, 512).Validate());
+            // Over a blank space no recorded sector validates any more.
+            Segment Blank = new Segment((uint)Image.Bytes.Length);
+            Blank.FillZero(0, (uint)Image.Bytes.Length);
+            m.Position = 0;
+            Assert.Equal(0, new FSScannerContext(m, Blank).Validate());
         }
 
         [Fact]
@@ -182,7 +185,7 @@ namespace Tests
             b.Start();
             b.WaitCompletion();
 
-            Assert.Equal(new[] { "2048 8192 FAT12Partition", "26624 73728 FAT32Partition" },
+            Assert.Equal(new[] { "2048 2048 FAT12Partition", "36864 69632 FAT32Partition" },
                 b.Context.Partitions.EnumItems().Select(p => p.StartingSector + " " + p.SectorCount + " " + p.PartitionType));
             lock (Reports)
             {
@@ -212,7 +215,8 @@ namespace Tests
             List<string> Names = Entries.Select(e => e.DetermineFileName()).ToList();
             Assert.Contains("$MFT", Names);
             Assert.Contains("photo.jpg", Names);
-            Assert.Contains("notes.txt", Names);
+            Assert.Contains("big.txt", Names);
+            Assert.Contains("inner.txt", Names);
         }
     }
 }

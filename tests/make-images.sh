@@ -25,27 +25,31 @@ ntfs_image() {
     ntfscp -q "$img" "$dir/inner.txt" sub/inner.txt
 }
 
-# scan.img: a 54 MiB MBR disk (eleven 5 MiB scanner buffers) with
-#   p1 FAT12 at sector 2048 (8192 sectors), p2 NTFS at 10240 (16384 sectors, holding photo.jpg and
-#   notes.txt), p3 FAT32 at 26624 (73728 sectors); one file signature of each kind planted at
-#   sectors 100 (EXE), 200 (JPEG), 300 (GIF), 400 (RAR), 500 (ZIP), 600 (BMP), 700 (DOC/XLS),
-#   800 (LIB), and a GIF at 110000, in the last read buffer.
-scan_image() {
-    local img=images/scan.img ntfs=images/scan-ntfs.tmp
-    rm -f "$img" "$ntfs"
-    truncate -s 54M "$img"
-    printf 'start=2048,size=8192,type=1\nstart=10240,size=16384,type=7\nstart=26624,size=73728,type=c\n' \
-        | sfdisk -q "$img"
-    mkfs.fat -F 12 -n SCANFAT12 --invariant --offset=2048 "$img" 4096 >/dev/null 2>&1
-    mkfs.fat -F 32 -s 1 -n SCANFAT32 --invariant --offset=26624 "$img" 36864 >/dev/null 2>&1
-    truncate -s 8M "$ntfs"
-    mkntfs -q -F -Q -s 512 -c 4096 -p 10240 -H 255 -S 63 "$ntfs" 2>/dev/null
+# scan.img: a 56 MiB MBR disk (twelve 5 MiB scanner buffers) built from the volumes of ntfs_image,
+# part_fat12 and part_fat32, which are made in images/scan-parts/ so that the images of those
+# names are left alone: p1 FAT12 at sector 2048 (2048 sectors), p2 NTFS at 4096 (32768 sectors,
+# with photo.jpg added), p3 FAT32 at 36864 (69632 sectors). One file signature of each kind is
+# planted at sectors 100 (EXE), 200 (JPEG), 300 (GIF), 400 (RAR), 500 (ZIP), 600 (BMP),
+# 700 (DOC/XLS), 800 (LIB), and a GIF at 114000, in the last read buffer.
+scan_image() (
+    local img=images/scan.img work=images/scan-parts
+    rm -rf "$img" "$work"
+    mkdir -p "$work/images"
+    ln -s ../../ntfs-mkdir.c "$work/ntfs-mkdir.c"
+    cd "$work"
+    ntfs_image >/dev/null 2>&1
+    part_fat12
+    part_fat32
     { printf '\xff\xd8\xff\xe0\x00\x10JFIF\x00'; head -c 8000 /dev/zero | tr '\0' 'j'; } > images/photo.jpg
-    printf 'scan test\n' > images/notes.txt
-    ntfscp -q "$ntfs" images/photo.jpg photo.jpg
-    ntfscp -q "$ntfs" images/notes.txt notes.txt
-    dd if="$ntfs" of="$img" bs=512 seek=10240 conv=notrunc status=none
-    rm -f "$ntfs" images/photo.jpg images/notes.txt
+    ntfscp -q images/ntfs.img images/photo.jpg photo.jpg
+    cd ../..
+    truncate -s 56M "$img"
+    printf 'start=2048,size=2048,type=1\nstart=4096,size=32768,type=7\nstart=36864,size=69632,type=c\n' \
+        | sfdisk -q "$img"
+    part_put "$work/images/fat12.img" "$img" 2048
+    part_put "$work/images/ntfs.img" "$img" 4096
+    part_put "$work/images/fat32.img" "$img" 36864
+    rm -rf "$work"
     plant() { printf "$2" | dd of="$img" bs=512 seek="$1" conv=notrunc status=none; }
     plant 100 'MZ'
     plant 200 '\xff\xd8\xff\xe0\x00\x10JFIF'
@@ -55,8 +59,8 @@ scan_image() {
     plant 600 'BM'
     plant 700 '\xd0\xcf\x11\xe0\xa1\xb1\x1a\xe1'
     plant 800 '!<arch>\n'
-    plant 110000 'GIF87a'
-}
+    plant 114000 'GIF87a'
+)
 
 # recover.img: a 9 MiB MBR disk with one NTFS partition (4 KiB clusters) at sector 2048 (16384
 # sectors) holding small.txt (resident), big.bin, mid.bin, hole.bin, frag.bin (two fragments: it is
