@@ -25,8 +25,8 @@ namespace Tests
             return d.FullName;
         }
 
-        /// <summary>The bytes of tests/images/ntfs.img, made by make-images.sh when missing.</summary>
-        static byte[] Image()
+        /// <summary>The path of tests/images/ntfs.img, made by make-images.sh when missing.</summary>
+        static string Image()
         {
             string img = Path.Combine(Root, "tests", "images", "ntfs.img");
             if (!File.Exists(img))
@@ -35,7 +35,13 @@ namespace Tests
                 p.WaitForExit();
                 Assert.Equal(0, p.ExitCode);
             }
-            return File.ReadAllBytes(img);
+            return img;
+        }
+
+        /// <summary>The image as a space of 512-byte sectors.</summary>
+        static OSFileSpace Disk(string Image)
+        {
+            return new OSFileSpace(Image, OSFileOpenMode.omReadOnly, 512);
         }
 
         static byte[] ReadAll(ILinearSpace Space)
@@ -54,69 +60,85 @@ namespace Tests
         [Fact]
         public void VolumeListsOpensAndReadsFiles()
         {
-            IClusterSpace disk = Clusters(Image());
-            NTFS_FS fs = new NTFS_FS(disk);
-            Dictionary<string, ulong> root = List(fs, fs.RootDirectory);
-            Assert.Subset(new HashSet<string>(root.Keys), new HashSet<string> { "$MFT", "$Bitmap", "small.txt", "big.txt", "sub" });
-
-            foreach (string name in new[] { "small.txt", "big.txt" })
+            using (OSFileSpace disk = Disk(Image()))
             {
-                NTFSFile file = Assert.IsType<NTFSFile>(fs.FSObjectForDescriptor(root[name]));
-                Assert.True(file.HasFileName(name));
-                Assert.Equal(File.ReadAllBytes(Path.Combine(Files, name)), ReadAll(file.GetDefaultDataStreamSpace(fs.Space)));
+                NTFS_FS fs = new NTFS_FS(disk);
+                Dictionary<string, ulong> root = List(fs, fs.RootDirectory);
+                Assert.Subset(new HashSet<string>(root.Keys), new HashSet<string> { "$MFT", "$Bitmap", "small.txt", "big.txt", "sub" });
+
+                foreach (string name in new[] { "small.txt", "big.txt" })
+                {
+                    NTFSFile file = Assert.IsType<NTFSFile>(fs.FSObjectForDescriptor(root[name]));
+                    Assert.True(file.HasFileName(name));
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(Files, name)), ReadAll(file.GetDefaultDataStreamSpace(fs.Space)));
+                }
+                // The small file lives in its MFT record, the big one in clusters.
+                NTFSFile small = (NTFSFile)fs.FSObjectForDescriptor(root["small.txt"]);
+                NTFSFile big = (NTFSFile)fs.FSObjectForDescriptor(root["big.txt"]);
+                Assert.IsType<NTFSSmallDataStreamDescriptor>(small.DefaultDataStreamDescriptor);
+                Assert.IsType<NTFSBigDataStreamDescriptor>(big.DefaultDataStreamDescriptor);
+
+                NTFSDirectory sub = Assert.IsType<NTFSDirectory>(fs.FSObjectForDescriptor(root["sub"]));
+                Dictionary<string, ulong> inner = List(fs, sub);
+                Assert.Equal(new[] { "inner.txt" }, inner.Keys.ToArray());
+                NTFSFile innerFile = (NTFSFile)fs.FileForDescriptor(inner["inner.txt"]);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Files, "inner.txt")), ReadAll(innerFile.GetDefaultDataStreamSpace(fs.Space)));
+
+                Assert.Same(fs.Root, fs.FSObjectForDescriptor(5UL));
+                Assert.Throws<NTFSException>(() => fs.FileForDescriptor(root["sub"]));
+                Assert.Throws<NTFSException>(() => fs.DirectoryForDescriptor(root["big.txt"]));
+                Assert.Throws<NTFSException>(() => fs.FSObjectForDescriptor(5));
             }
-            // The small file lives in its MFT record, the big one in clusters.
-            NTFSFile small = (NTFSFile)fs.FSObjectForDescriptor(root["small.txt"]);
-            NTFSFile big = (NTFSFile)fs.FSObjectForDescriptor(root["big.txt"]);
-            Assert.IsType<NTFSSmallDataStreamDescriptor>(small.DefaultDataStreamDescriptor);
-            Assert.IsType<NTFSBigDataStreamDescriptor>(big.DefaultDataStreamDescriptor);
-
-            NTFSDirectory sub = Assert.IsType<NTFSDirectory>(fs.FSObjectForDescriptor(root["sub"]));
-            Dictionary<string, ulong> inner = List(fs, sub);
-            Assert.Equal(new[] { "inner.txt" }, inner.Keys.ToArray());
-            NTFSFile innerFile = (NTFSFile)fs.FileForDescriptor(inner["inner.txt"]);
-            Assert.Equal(File.ReadAllBytes(Path.Combine(Files, "inner.txt")), ReadAll(innerFile.GetDefaultDataStreamSpace(fs.Space)));
-
-            Assert.Same(fs.Root, fs.FSObjectForDescriptor(5UL));
-            Assert.Throws<NTFSException>(() => fs.FileForDescriptor(root["sub"]));
-            Assert.Throws<NTFSException>(() => fs.DirectoryForDescriptor(root["big.txt"]));
-            Assert.Throws<NTFSException>(() => fs.FSObjectForDescriptor(5));
         }
 
-        static List<string> Check(byte[] Image, out ManagableThreadJob.JobCompleteonStatus Status)
+        /// <summary>Runs the checker on the image, or on a copy with Damage applied; returns the errors.</summary>
+        static List<string> Check(Action<byte[]> Damage, out ManagableThreadJob.JobCompleteonStatus Status)
         {
-            List<string> errors = new List<string>();
-            NTFSCheckerJob job = new NTFSCheckerJob(Clusters(Image), 0);
-            job.OnEmit += (type, message) =>
+            string image = Image();
+            if (Damage != null)
             {
-                if (type == BaseSpaceCheckerJob.ESpaceCheckerMessageType.fscmtError)
-                    errors.Add(message);
-            };
-            job.Start();
-            job.WaitCompletion();
-            Status = job.CompleteonStatus;
+                byte[] bytes = File.ReadAllBytes(image);
+                Damage(bytes);
+                image = Path.GetTempFileName();
+                File.WriteAllBytes(image, bytes);
+            }
+            List<string> errors = new List<string>();
+            try
+            {
+                using (OSFileSpace disk = Disk(image))
+                {
+                    NTFSCheckerJob job = new NTFSCheckerJob(disk, 0);
+                    job.OnEmit += (type, message) =>
+                    {
+                        if (type == BaseSpaceCheckerJob.ESpaceCheckerMessageType.fscmtError)
+                            errors.Add(message);
+                    };
+                    job.Start();
+                    job.WaitCompletion();
+                    Status = job.CompleteonStatus;
+                }
+            }
+            finally
+            {
+                if (Damage != null)
+                    File.Delete(image);
+            }
             return errors;
         }
 
         [Fact]
         public void CheckerFindsDamagedStructures()
         {
-            byte[] image = Image();
             ManagableThreadJob.JobCompleteonStatus status;
-            Assert.Empty(Check(image, out status));
+            Assert.Empty(Check(null, out status));
             Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Normal, status);
 
             // A system file's record ($Volume, record 3) loses its FILE magic.
-            byte[] badRecord = (byte[])image.Clone();
-            long mft = BitConverter.ToInt64(image, 0x30) * 4096;
-            Encoding.ASCII.GetBytes("JUNK").CopyTo(badRecord, mft + 3 * 1024);
-            List<string> errors = Check(badRecord, out status);
+            List<string> errors = Check(b => Encoding.ASCII.GetBytes("JUNK").CopyTo(b, BitConverter.ToInt64(b, 0x30) * 4096 + 3 * 1024), out status);
             Assert.Equal(new[] { "Cannot open file $Volume." }, errors);
 
             // The boot sector loses its OEM id.
-            byte[] badBoot = (byte[])image.Clone();
-            Array.Clear(badBoot, 3, 8);
-            errors = Check(badBoot, out status);
+            errors = Check(b => Array.Clear(b, 3, 8), out status);
             Assert.Single(errors);
             Assert.StartsWith("Error checking NTFS structures", errors[0]);
             Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Normal, status);
