@@ -38,10 +38,7 @@ namespace Tests
 
         public static IClusterSpace Open(string Name)
         {
-            byte[] bytes = File.ReadAllBytes(Path(Name));
-            Segment s = new Segment((uint)bytes.Length);
-            Helper.CopyBytesToSegment(bytes, s);
-            return new LinearClusterizer(s, 512);
+            return new OSFileSpace(Path(Name), OSFileOpenMode.omReadOnly, 512);
         }
 
         /// <summary>
