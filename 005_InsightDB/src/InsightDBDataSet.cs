@@ -58,7 +58,7 @@ namespace InsightDB.InsightDBDataSetTableAdapters
     /// Reads and updates the ImagingSettings table of the database that the connection string
     /// "InsightDB" in the program's config names.
     /// </summary>
-    public class ImagingSettingsTableAdapter : Component
+    internal class ImagingSettingsTableAdapter : Component
     {
         private SqliteDataAdapter __Adapter;
 

@@ -66,15 +66,8 @@ namespace NetFSTools
 	/// </summary>
 	public class NTFSStdInfoAttr
 	{
-		private Segment __Segment;
-		private uint __Offset;
-		private uint __Length;
-
 		public NTFSStdInfoAttr(Segment Seg, uint Offset, uint Length)
 		{
-			__Segment = Seg;
-			__Offset = Offset;
-			__Length = Length;
 		}
 	}
 	#endregion

@@ -95,8 +95,7 @@ namespace NetFSTools
         }
 
         /// <summary>
-        /// Reads the space front to back in buffer-sized chunks until the end, a stop request or a
-        /// null free buffer.
+        /// Reads the space front to back in buffer-sized chunks until the end or a stop request.
         /// </summary>
         protected override void JobProc(object Context)
         {
