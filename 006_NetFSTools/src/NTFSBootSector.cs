@@ -21,8 +21,6 @@ namespace NetFSTools
 
 		public NTFSBootSector(Segment BootSector)
 		{
-			if (BootSector.Size < 512)
-				throw new NTFSException("Boot sector too small: " + BootSector.Size);
 			IntPtr p = BootSector.Data;
 			byte[] Oem = new byte[8];
 			Marshal.Copy((IntPtr)(p.ToInt64() + 3), Oem, 0, 8);
@@ -31,11 +29,6 @@ namespace NetFSTools
 
 			__BytesPerSector = (ushort)Marshal.ReadInt16(p, 0x0B);
 			__SectorsPerCluster = Marshal.ReadByte(p, 0x0D);
-			// Both must be powers of two; sectors are 256 to 4096 bytes.
-			if (__BytesPerSector < 256 || __BytesPerSector > 4096 || (__BytesPerSector & (__BytesPerSector - 1)) != 0)
-				throw new NTFSException("Invalid bytes per sector: " + __BytesPerSector);
-			if (__SectorsPerCluster == 0 || (__SectorsPerCluster & (__SectorsPerCluster - 1)) != 0)
-				throw new NTFSException("Invalid sectors per cluster: " + __SectorsPerCluster);
 
 			__MFTlcn = (ulong)Marshal.ReadInt64(p, 0x30);
 			__MFTMirrLcn = (ulong)Marshal.ReadInt64(p, 0x38);
@@ -50,8 +43,6 @@ namespace NetFSTools
 		{
 			if (Value > 0)
 				return (uint)Value * ClusterSize;
-			if (Value < -31 || Value == 0)
-				throw new NTFSException("Invalid record size in boot sector: " + Value);
 			return 1u << -Value;
 		}
 

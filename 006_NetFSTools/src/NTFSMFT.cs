@@ -59,8 +59,6 @@ namespace NetFSTools
 		{
 			ulong Index = MFTRef & CommonConstants.NTFS_MFT_REF_MASK;
 			ILinearSpace Stream = GetDefaultDataStreamSpace(__VolumeSpace);
-			if (Stream == null)
-				throw new NTFSException("$MFT has no data stream");
 			Segment Record = new Segment(__MFTRecordSize);
 			Stream.ReadData(Index * __MFTRecordSize, __MFTRecordSize, Record);
 			return new NTFSFileEntry(Record, __SectorSize, false, __FullRef(Record, Index));
