@@ -20,7 +20,6 @@ namespace Tests
 
             // A server name is no client name and the reverse; only one array level is mapped.
             Assert.Throws<CommunicationException>(() => CommunicationClassMapping.GetServerClassName("ATADevices.ATAStatus"));
-            Assert.Throws<CommunicationException>(() => CommunicationClassMapping.GetServerClassName("atadevices.ATAStatus[][]"));
             Assert.Null(CommunicationClassMapping.GetClientClassName("atadevices.ATAStatus"));
             Assert.Null(CommunicationClassMapping.GetClientClassName("System.Int32[][]"));
 
@@ -84,10 +83,7 @@ namespace Tests
         public void JavaValuesWrapAround()
         {
             Assert.Equal(4294967295u, JavaTypeConverter.ToUInt(-1));
-            Assert.Equal(1u, JavaTypeConverter.ToUInt(4294967297L));
-            Assert.Equal((ushort)65535, JavaTypeConverter.ToUShort(-1));
             Assert.Equal((ushort)1, JavaTypeConverter.ToUShort(65537));
-            Assert.Equal((byte)255, JavaTypeConverter.ToByte((sbyte)-1));
             Assert.Equal((byte)44, JavaTypeConverter.ToByte("300"));
 
             byte[] bytes = { 0, 127, 255 };

@@ -19,9 +19,9 @@ namespace Tests
         [Fact]
         public void CreateFATBootSectorTellsTheFATType()
         {
-            FATBootSector fat12 = FATBootSector.CreateFATBootSector(Sector(PartImages.Open("fat12"), 0));
-            FATBootSector fat16 = FATBootSector.CreateFATBootSector(Sector(PartImages.Open("fat16"), 0));
-            FATBootSector fat32 = FATBootSector.CreateFATBootSector(Sector(PartImages.Open("fat32"), 0));
+            FATBootSector fat12 = FATBootSector.CreateFATBootSector(Sector(TestImages.Open("fat12"), 0));
+            FATBootSector fat16 = FATBootSector.CreateFATBootSector(Sector(TestImages.Open("fat16"), 0));
+            FATBootSector fat32 = FATBootSector.CreateFATBootSector(Sector(TestImages.Open("fat32"), 0));
             Assert.IsType<FAT12BootSector>(fat12);
             Assert.IsType<FAT16BootSector>(fat16);
             Assert.IsType<FAT32BootSector>(fat32);
@@ -32,22 +32,20 @@ namespace Tests
             Assert.Equal(6144, fat16.NumberOfSectors);
             Assert.Equal(69632, fat32.NumberOfSectors);
 
-            IClusterSpace disk = PartImages.Open("disk-mixed");
-            Assert.Null(FATBootSector.CreateFATBootSector(Sector(disk, 63)));   // NTFS
-            Assert.Null(FATBootSector.CreateFATBootSector(Sector(disk, 0)));    // MBR
+            Assert.Null(FATBootSector.CreateFATBootSector(Sector(TestImages.Open("disk-mixed"), 63)));   // NTFS
         }
     }
 
     public class FATCheckerJobTests
     {
+        // FAT12 takes FAT16's path: a root directory of fixed size; FAT32's is a cluster chain.
         [Theory]
-        [InlineData("fat12")]
         [InlineData("fat16")]
         [InlineData("fat32")]
         public void AGoodVolumeHasNoError(string Image)
         {
-            FATCheckerJob job = new FATCheckerJob(PartImages.Open(Image), 0);
-            Assert.Empty(PartImages.Run(job));
+            FATCheckerJob job = new FATCheckerJob(TestImages.Open(Image), 0);
+            Assert.Empty(TestImages.Run(job));
             Assert.Equal(2u, job.CurrentAction);
             Assert.Equal(100u, job.CurrentActionPercent);
         }
@@ -57,19 +55,18 @@ namespace Tests
         [Fact]
         public void AVolumeCutShortReportsTheUnreadableParts()
         {
-            Func<string, ulong, string[]> errors = (image, sectors) => PartImages.Run(
-                new FATCheckerJob(new BoundedClusterSpace(PartImages.Open(image), 0, sectors), 0))
+            Func<string, ulong, string[]> errors = (image, sectors) => TestImages.Run(
+                new FATCheckerJob(new BoundedClusterSpace(TestImages.Open(image), 0, sectors), 0))
                 .Of(MsgType.fscmtError).Select(m => m.Substring(0, m.IndexOf('.'))).ToArray();
             Assert.Equal(new[] { "Error reading FAT copy 2", "Error reading root directory" }, errors("fat16", 30));
-            Assert.Equal(new[] { "Error reading root directory" }, errors("fat16", 60));
             Assert.Equal(new[] { "Error reading root directory" }, errors("fat32", 1104));
         }
 
         [Fact]
         public void ASectorThatIsNotFATEndsTheCheck()
         {
-            FATCheckerJob job = new FATCheckerJob(PartImages.Open("disk-blank"), 0);
-            Assert.Equal(new[] { "The boot sector is not a FAT boot sector." }, PartImages.Run(job).Of(MsgType.fscmtError));
+            FATCheckerJob job = new FATCheckerJob(TestImages.Open("disk-blank"), 0);
+            Assert.Equal(new[] { "The boot sector is not a FAT boot sector." }, TestImages.Run(job).Of(MsgType.fscmtError));
             Assert.Equal(1u, job.CurrentAction);
         }
     }

@@ -14,37 +14,35 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Starts a stand-in of stubs/ (copied next to the tests) unless something already listens on its port.
+    /// Starts the stand-ins of stubs/ (copied next to the tests) on free ports, so that no other run clashes.
     /// </summary>
     public static class StandIn
     {
-        public static Process Start(string exe, int port, string args = "")
+        /// <summary>Starts Exe with the ports as its arguments and waits until it listens on the last one.</summary>
+        public static Process Start(string Exe, params int[] Ports)
         {
-            if (Listening(port))
-                return null;
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + args) {
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Exe) + "\" " + string.Join(" ", Ports)) {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
             Process process = Process.Start(info);
-            for (int i = 0; i < 100 && !Listening(port); i++)
+            for (int i = 0; i < 600 && !process.HasExited && !Listening(Ports[Ports.Length - 1]); i++)
                 Thread.Sleep(100);
+            Assert.False(process.HasExited, Exe + " did not start");
             return process;
         }
 
-        public static void Stop(Process process)
+        public static void Stop(Process Process)
         {
-            if (process == null)
-                return;
-            process.Kill();
-            process.WaitForExit();
+            Process.Kill();
+            Process.WaitForExit();
         }
 
-        public static bool Listening(int port)
+        static bool Listening(int Port)
         {
             try {
                 using (TcpClient client = new TcpClient()) {
-                    client.Connect(IPAddress.Loopback, port);
+                    client.Connect(IPAddress.Loopback, Port);
                     return true;
                 }
             } catch (SocketException) {
@@ -52,22 +50,33 @@ namespace Tests
             }
         }
 
-        public static int FreePort()
+        /// <summary>Count distinct ports that nothing listens on.</summary>
+        public static int[] FreePorts(int Count)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            TcpListener[] listeners = new TcpListener[Count];
+            for (int i = 0; i < Count; i++) {
+                listeners[i] = new TcpListener(IPAddress.Loopback, 0);
+                listeners[i].Start();
+            }
+            int[] ports = listeners.Select(l => ((IPEndPoint)l.LocalEndpoint).Port).ToArray();
+            foreach (TcpListener l in listeners)
+                l.Stop();
+            return ports;
         }
     }
 
     /// <summary>
-    /// The DiskSense stand-in on the gateway's default ports, for all tests of the class.
+    /// The DiskSense stand-in on three free ports (GPIO, request/response, notify), for all tests of the class.
     /// </summary>
     public sealed class DiskSenseStandIn : IDisposable
     {
-        readonly Process __Process = StandIn.Start("DiskSense.exe", 5555);
+        public readonly int[] Ports = StandIn.FreePorts(3);
+        readonly Process __Process;
+
+        public DiskSenseStandIn()
+        {
+            __Process = StandIn.Start("DiskSense.exe", Ports);
+        }
 
         public void Dispose()
         {
@@ -78,8 +87,14 @@ namespace Tests
     [Collection("Insight.cfg")]
     public class GatewayTests : IClassFixture<DiskSenseStandIn>, IDisposable
     {
+        readonly int[] __Ports;
         static readonly string CfgPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Insight.cfg");
         readonly string __Saved = File.Exists(CfgPath) ? File.ReadAllText(CfgPath) : null;
+
+        public GatewayTests(DiskSenseStandIn Device)
+        {
+            __Ports = Device.Ports;
+        }
 
         public void Dispose()
         {
@@ -90,9 +105,9 @@ namespace Tests
         }
 
         /// <summary>
-        /// A gateway to the host that Insight.cfg names, set to 127.0.0.1 here; port 0 is the default port.
+        /// A gateway to the host that Insight.cfg names, set to 127.0.0.1 here, on the given ports.
         /// </summary>
-        static TcpPacketGateway Gateway(ushort port = 0)
+        static TcpPacketGateway Gateway(int[] Ports)
         {
             InsightConfiguration cfg = new InsightConfiguration();
             cfg.DiskSenseIp = "127.0.0.1";
@@ -100,13 +115,13 @@ namespace Tests
             cfg = new InsightConfiguration();
             cfg.ReadXml();
             Assert.Equal("127.0.0.1", cfg.DiskSenseIp);
-            return new TcpPacketGateway(cfg.DiskSenseIp, port, port, port);
+            return new TcpPacketGateway(cfg.DiskSenseIp, (ushort)Ports[0], (ushort)Ports[1], (ushort)Ports[2]);
         }
 
         [Fact]
         public void RequestsAndGPIOGetTheirReplies()
         {
-            TcpPacketGateway gateway = Gateway();
+            TcpPacketGateway gateway = Gateway(__Ports);
             gateway.ConnectToServer();
             Assert.True(gateway.IsConnected);
 
@@ -126,7 +141,7 @@ namespace Tests
         [Fact]
         public void NotificationsRaiseDataReceived()
         {
-            TcpPacketGateway gateway = Gateway();
+            TcpPacketGateway gateway = Gateway(__Ports);
             gateway.ConnectToServer();
             Assert.Throws<TcpCommunicationException>(() => gateway.Listen());
 
@@ -146,7 +161,7 @@ namespace Tests
         [Fact]
         public void ConnectingToNothingFails()
         {
-            TcpPacketGateway gateway = Gateway((ushort)StandIn.FreePort());
+            TcpPacketGateway gateway = Gateway(StandIn.FreePorts(3));
             Assert.Throws<TcpCommunicationException>(() => gateway.ConnectToServer());
             Assert.False(gateway.IsConnected);
         }
@@ -158,11 +173,11 @@ namespace Tests
         public void SendMailReturnsTheServersAnswer()
         {
             // Mono's WebRequest takes its proxy from http_proxy when it first needs one.
-            int port = StandIn.FreePort();
+            int port = StandIn.FreePorts(1)[0];
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port + "/");
             string report = "read error & retry=3 at 50% (a+b)/c?\r\nсектор 7";
 
-            Process server = StandIn.Start("ErrorReport.exe", port, port.ToString());
+            Process server = StandIn.Start("ErrorReport.exe", port);
             try {
                 Assert.Equal(report, Helper.SendMail(report));
             } finally {

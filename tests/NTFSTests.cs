@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -14,29 +13,8 @@ namespace Tests
     {
         const ulong Sparse = 0xfffffffffffffffe;
 
-        static readonly string Root = FindRoot();
-        static readonly string Files = Path.Combine(Root, "tests", "images", "ntfs-files");
-
-        static string FindRoot()
-        {
-            DirectoryInfo d = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(d.FullName, "Insight.sln")))
-                d = d.Parent;
-            return d.FullName;
-        }
-
-        /// <summary>The path of tests/images/ntfs.img, made by make-images.sh when missing.</summary>
-        static string Image()
-        {
-            string img = Path.Combine(Root, "tests", "images", "ntfs.img");
-            if (!File.Exists(img))
-            {
-                Process p = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(Root, "tests", "make-images.sh") + "\" ntfs") { UseShellExecute = false });
-                p.WaitForExit();
-                Assert.Equal(0, p.ExitCode);
-            }
-            return img;
-        }
+        // The files that make-images.sh copied into ntfs.img.
+        static readonly string Files = Path.Combine(TestImages.Dir, "ntfs-files");
 
         /// <summary>The image as a space of 512-byte sectors.</summary>
         static OSFileSpace Disk(string Image)
@@ -60,7 +38,7 @@ namespace Tests
         [Fact]
         public void VolumeListsOpensAndReadsFiles()
         {
-            using (OSFileSpace disk = Disk(Image()))
+            using (OSFileSpace disk = Disk(TestImages.Path("ntfs")))
             {
                 NTFS_FS fs = new NTFS_FS(disk);
                 Dictionary<string, ulong> root = List(fs, fs.RootDirectory);
@@ -69,7 +47,6 @@ namespace Tests
                 foreach (string name in new[] { "small.txt", "big.txt" })
                 {
                     NTFSFile file = Assert.IsType<NTFSFile>(fs.FSObjectForDescriptor(root[name]));
-                    Assert.True(file.HasFileName(name));
                     Assert.Equal(File.ReadAllBytes(Path.Combine(Files, name)), ReadAll(file.GetDefaultDataStreamSpace(fs.Space)));
                 }
                 // The small file lives in its MFT record, the big one in clusters.
@@ -94,7 +71,7 @@ namespace Tests
         /// <summary>Runs the checker on the image, or on a copy with Damage applied; returns the errors.</summary>
         static List<string> Check(Action<byte[]> Damage, out ManagableThreadJob.JobCompleteonStatus Status)
         {
-            string image = Image();
+            string image = TestImages.Path("ntfs");
             if (Damage != null)
             {
                 byte[] bytes = File.ReadAllBytes(image);

@@ -37,7 +37,9 @@ namespace Tests
                 Assert.Equal((ulong)Data.Length, s.Size);
                 Assert.Equal(20ul, s.ClusterCount);
                 Assert.Equal(Part(Data, 1536, 1024), Clusters(s, 3, 2));
-                Assert.Equal(Part(Data, 700, 1400), Linear(s, 700, 1400));
+                byte[] b = new byte[1400];
+                LinearSpaceHelpers.ReadData(s, 700, 1400, b);
+                Assert.Equal(Part(Data, 700, 1400), b);
             }
             // With a cache of 8-cluster lines, whose last line runs past the 20 clusters.
             using (OSFileSpace s = new OSFileSpace(name, OSFileOpenMode.omReadWrite, 512, 3, 2))

@@ -12,23 +12,32 @@ using MsgType = NetFSTools.BaseSpaceCheckerJob.ESpaceCheckerMessageType;
 namespace Tests
 {
     /// <summary>
-    /// The disk images of tests/make-images.sh, made when missing, opened as 512-byte sector spaces.
+    /// The disk images of tests/make-images.sh, made when missing (one at a time, as test classes run in
+    /// parallel), opened as 512-byte sector spaces.
     /// </summary>
-    static class PartImages
+    static class TestImages
     {
         static readonly object Lock = new object();
 
-        public static string Path(string Name)
+        /// <summary>tests/images/, which also holds the files that the script copied into the images.</summary>
+        public static readonly string Dir = FindDir();
+
+        static string FindDir()
         {
             string dir = AppContext.BaseDirectory;
             while (!File.Exists(System.IO.Path.Combine(dir, "tests", "make-images.sh")))
                 dir = System.IO.Path.GetDirectoryName(dir.TrimEnd('/'));
-            string file = System.IO.Path.Combine(dir, "tests", "images", Name + ".img");
+            return System.IO.Path.Combine(dir, "tests", "images");
+        }
+
+        public static string Path(string Name)
+        {
+            string file = System.IO.Path.Combine(Dir, Name + ".img");
             lock (Lock)
             {
                 if (!File.Exists(file))
                 {
-                    Process p = Process.Start(new ProcessStartInfo("bash", "\"" + System.IO.Path.Combine(dir, "tests", "make-images.sh") + "\" " + Name) { UseShellExecute = false });
+                    Process p = Process.Start(new ProcessStartInfo("bash", "\"" + System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Dir), "make-images.sh") + "\" " + Name) { UseShellExecute = false });
                     p.WaitForExit();
                     Assert.Equal(0, p.ExitCode);
                 }
@@ -97,7 +106,7 @@ namespace Tests
     {
         static string[] Enum(string Image)
         {
-            return PartitionTable.EnumPartitions(PartImages.Open(Image))
+            return PartitionTable.EnumPartitions(TestImages.Open(Image))
                 .Select(p => p.StartingSector + "+" + p.SectorCount + " " + p.PartitionType).ToArray();
         }
 
@@ -133,8 +142,8 @@ namespace Tests
         [Fact]
         public void ChecksEveryPartitionOfADisk()
         {
-            PartitionCheckerJob job = new PartitionCheckerJob(PartImages.Open("disk-mixed"), 0);
-            var messages = PartImages.Run(job);
+            PartitionCheckerJob job = new PartitionCheckerJob(TestImages.Open("disk-mixed"), 0);
+            var messages = TestImages.Run(job);
             Assert.Equal(3, messages.Of(MsgType.fscmtNotify).Count(m => m.StartsWith("Found partition")));
             Assert.Contains(messages.Of(MsgType.fscmtNotify), m => m.StartsWith("Checking NTFS partition at sector 63."));
             Assert.Contains(messages.Of(MsgType.fscmtNotify), m => m.StartsWith("Checking FAT partition at sector 4159."));
@@ -149,16 +158,16 @@ namespace Tests
         [Fact]
         public void ReportsDiskLevelProblems()
         {
-            var gap = PartImages.Run(new PartitionCheckerJob(PartImages.Open("disk-gap"), 0));
+            var gap = TestImages.Run(new PartitionCheckerJob(TestImages.Open("disk-gap"), 0));
             Assert.Contains("75% of the disk is not associated with any partition.", gap.Of(MsgType.fscmtNotify));
             Assert.Empty(gap.Of(MsgType.fscmtError));
 
-            var oob = PartImages.Run(new PartitionCheckerJob(PartImages.Open("disk-oob"), 0));
+            var oob = TestImages.Run(new PartitionCheckerJob(TestImages.Open("disk-oob"), 0));
             Assert.Equal(new[] { "Partition 4096-12288 is out of disk bounds" }, oob.Of(MsgType.fscmtWarning));
             Assert.Contains(oob.Of(MsgType.fscmtNotify), m => m.StartsWith("Checking FAT partition at sector 2048."));
 
-            PartitionCheckerJob blankJob = new PartitionCheckerJob(PartImages.Open("disk-blank"), 0);
-            var blank = PartImages.Run(blankJob);
+            PartitionCheckerJob blankJob = new PartitionCheckerJob(TestImages.Open("disk-blank"), 0);
+            var blank = TestImages.Run(blankJob);
             Assert.Equal(new[] { "Error in partition table: Invalid MBR/EBR sector 0" }, blank.Of(MsgType.fscmtError));
             Assert.Equal(new[] { "Cannot diagnose file systems because there was an error reading partition table" },
                 blank.Of(MsgType.fscmtWarning));
@@ -169,7 +178,7 @@ namespace Tests
         [Fact]
         public void PauseResumeAndStopReachTheRunningChild()
         {
-            GateSpace gate = new GateSpace(PartImages.Open("disk-mixed"), 10304);
+            GateSpace gate = new GateSpace(TestImages.Open("disk-mixed"), 10304);
             PartitionCheckerJob job = new PartitionCheckerJob(gate, 0);
             var messages = new List<KeyValuePair<MsgType, string>>();
             job.OnEmit += (t, m) => { lock (messages) messages.Add(new KeyValuePair<MsgType, string>(t, m)); };
@@ -184,7 +193,7 @@ namespace Tests
             Assert.Equal("Complete", job.CurrentActionName);
             Assert.Empty(messages.Of(MsgType.fscmtError));
 
-            gate = new GateSpace(PartImages.Open("disk-mixed"), 10304);
+            gate = new GateSpace(TestImages.Open("disk-mixed"), 10304);
             job = new PartitionCheckerJob(gate, 0);
             job.SuppressJobException = true;
             job.Start();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -20,24 +19,11 @@ namespace Tests
         }
 
         // recover.img (tests/make-images.sh): one NTFS partition at sector 2048, 16384 sectors.
-        static string Images
-        {
-            get
-            {
-                string Dir = AppContext.BaseDirectory;
-                while (!File.Exists(Path.Combine(Dir, "tests", "make-images.sh")))
-                    Dir = Path.GetDirectoryName(Dir.TrimEnd('/'));
-                string Images = Path.Combine(Dir, "tests", "images");
-                lock (typeof(RecoverTests))
-                    if (!File.Exists(Path.Combine(Images, "recover.img")))
-                        Process.Start("bash", Path.Combine(Dir, "tests", "make-images.sh") + " recover").WaitForExit();
-                return Images;
-            }
-        }
+        static string Image { get { return TestImages.Path("recover"); } }
 
         static byte[] Original(string Name)
         {
-            return File.ReadAllBytes(Path.Combine(Images, "recover", Name));
+            return File.ReadAllBytes(Path.Combine(TestImages.Dir, "recover", Name));
         }
 
         string TempDir()
@@ -104,7 +90,7 @@ namespace Tests
         [Fact]
         public void BuilderFillsTheBlockOfTheNTFSPartition()
         {
-            FileSystemBlock Block = ScanAndBuild(Path.Combine(Images, "recover.img"));
+            FileSystemBlock Block = ScanAndBuild(Image);
 
             Assert.IsType<NTFSProvider>(Block.Provider);
             Assert.Equal(512u, Block.DiskSpace.ClusterSize);
@@ -125,7 +111,7 @@ namespace Tests
         [Fact]
         public void RecoverAllWritesEveryFileAndRefusesParentSegments()
         {
-            FileSystemBlock Block = ScanAndBuild(Path.Combine(Images, "recover.img"));
+            FileSystemBlock Block = ScanAndBuild(Image);
             // frag.bin is the fragmented one.
             Assert.True(((NTFSProvider)Block.Provider).GetFileMapping(Item(Block, "frag.bin"), Block).Count > 1);
             string Folder = TempDir();
@@ -145,7 +131,7 @@ namespace Tests
         [Fact]
         public void UserSelectedRecoversOnlySelectedItemsAndStopEndsBetweenFiles()
         {
-            FileSystemBlock Block = ScanAndBuild(Path.Combine(Images, "recover.img"));
+            FileSystemBlock Block = ScanAndBuild(Image);
             string Folder = TempDir();
 
             Outcome R = Recover(Block, Folder, new[] { "small.txt", "big.bin" });
@@ -165,7 +151,7 @@ namespace Tests
         {
             // A partition of half the volume: frag.bin's second fragment lies past its end.
             PartitionInfo Half = new PartitionInfo { StartingSector = 2048, SectorCount = 8192, PartitionType = EPartitionType.NTFSPartition };
-            FileSystemBlock Block = ScanAndBuild(Path.Combine(Images, "recover.img"), Half);
+            FileSystemBlock Block = ScanAndBuild(Image, Half);
             string Folder = TempDir();
 
             Outcome R = Recover(Block, Folder, new[] { "frag.bin", "small.txt" });
@@ -180,7 +166,7 @@ namespace Tests
         public void DeletedFileIsRecovered()
         {
             // Clears the in-use flag (offset 0x16) of mid.bin's MFT record in a copy of the image.
-            byte[] Disk = File.ReadAllBytes(Path.Combine(Images, "recover.img"));
+            byte[] Disk = File.ReadAllBytes(Image);
             byte[] Name = Encoding.Unicode.GetBytes("mid.bin");
             int Patched = 0;
             for (int Off = 0; Off + Name.Length < Disk.Length; Off++)
@@ -198,10 +184,10 @@ namespace Tests
                 }
             }
             Assert.Equal(1, Patched);
-            string Image = Path.Combine(TempDir(), "deleted.img");
-            File.WriteAllBytes(Image, Disk);
+            string Copy = Path.Combine(TempDir(), "deleted.img");
+            File.WriteAllBytes(Copy, Disk);
 
-            FileSystemBlock Block = ScanAndBuild(Image);
+            FileSystemBlock Block = ScanAndBuild(Copy);
             string Folder = TempDir();
             Outcome R = Recover(Block, Folder, new[] { "mid.bin" });
 

@@ -89,13 +89,5 @@ namespace Tests
             Assert.Equal(5000ul, limited.Size);
             Assert.Throws<SpaceAccessViolationException>(() => limited.ReadData(4900, 200, new Segment(200)));
         }
-
-        [Fact]
-        public void LinearSpaceHelpersReadIntoAByteArray()
-        {
-            byte[] b = new byte[1400];
-            LinearSpaceHelpers.ReadData(ToSegment(Data), 700, 1400, b);
-            Assert.Equal(Part(Data, 700, 1400), b);
-        }
     }
 }

@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Makes the test disk images in tests/images/ with Debian's tools (mkntfs, ntfscp, libntfs-3g).
+# Makes the test disk images in tests/images/ with Debian's tools (sfdisk from fdisk; mkntfs, ntfscp
+# and ntfstruncate from ntfs-3g; mkfs.fat from dosfstools; gcc with ntfs-3g-dev).
 # Usage: make-images.sh NAME...   (NAME is an image name without .img).
 # Each image is made by its own function; the case at the bottom maps names to functions.
 set -euo pipefail
@@ -194,6 +195,8 @@ part_disk_loop() (
 )
 
 for name in "$@"; do
+    # The tests make an image only when it is missing, so a failed run leaves none behind.
+    trap 'rm -f "images/$name.img"' EXIT
     case "$name" in
         ntfs) ntfs_image ;;
         scan) scan_image ;;
@@ -211,3 +214,4 @@ for name in "$@"; do
         *) echo "unknown image: $name" >&2; exit 1 ;;
     esac
 done
+trap - EXIT
