@@ -5,8 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Common;
 using Communication.Tcp;
 using Xunit;
@@ -132,10 +132,30 @@ namespace Tests
             byte[] large = Enumerable.Range(0, 20000).Select(i => (byte)(i * 7)).ToArray();
             Assert.Equal(large, gateway.Send(large));
 
-            Assert.Throws<TcpCommunicationException>(() => gateway.Send(Encoding.ASCII.GetBytes("BAD-CHECKSUM")));
-
             gateway.Stop();
             Assert.False(gateway.IsConnected);
+        }
+
+        [Fact]
+        public void ReplyWithAWrongSumFails()
+        {
+            // A device of the test's own that answers the request with a sum one off.
+            TcpListener[] device = StandIn.FreePorts(3).Select(p => new TcpListener(IPAddress.Loopback, p)).ToArray();
+            foreach (TcpListener l in device)
+                l.Start();
+            TcpPacketGateway gateway = Gateway(device.Select(l => ((IPEndPoint)l.LocalEndpoint).Port).ToArray());
+            gateway.ConnectToServer();
+            Socket link = device[1].AcceptSocket();
+            Task answer = Task.Run(() => {
+                link.Receive(new byte[64]);
+                link.Send(new byte[] { 1, 0, 0, 0, 8, 7 });
+            });
+            Assert.Throws<TcpCommunicationException>(() => gateway.Send(new byte[] { 7 }));
+            answer.Wait();
+            gateway.Stop();
+            link.Close();
+            foreach (TcpListener l in device)
+                l.Stop();
         }
 
         [Fact]

@@ -8,12 +8,9 @@
 // port it is the one notification sent back for each packet.
 // The gateway takes a header in a single Receive (a short read makes it send one byte 5 back and
 // fail), so each answer goes out in one write. A packet whose sum does not match drops the link.
-// A request whose payload is the ASCII text "BAD-CHECKSUM" is echoed with a sum that is one off,
-// so a client's checksum check can be tried.
 using System;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 
 namespace Stubs
@@ -56,9 +53,6 @@ namespace Stubs
                     byte[] answer = new byte[5 + payload.Length];
                     BitConverter.GetBytes(payload.Length).CopyTo(answer, 0);
                     answer[4] = Sum(payload);
-                    if (Encoding.ASCII.GetString(payload) == "BAD-CHECKSUM") {
-                        answer[4]++;
-                    }
                     payload.CopyTo(answer, 5);
                     socket.Send(answer);
                 }
