@@ -702,13 +702,13 @@ namespace NetFSTools  {
                     BootSector = new Segment(BootSector, 0, 512);
                 }
                 NTFSBootSector bootSectorData = null;
-                // If the first cluster does not parse as a boot sector, the backup in the last
-                // sector of the partition, StartingSector + SectorCount - 1, is tried instead.
+                // If the first cluster does not parse as a boot sector, the cluster at
+                // StartingSector + SectorCount on the disk is tried instead.
                 try {
                     bootSectorData = new NTFSBootSector(BootSector);
                 } catch {
                     FSBlk.DiskSpace.ReadClusters(
-                        (ulong)(FSBlk.PartitionInfo.StartingSector + FSBlk.PartitionInfo.SectorCount - 1), 1, BootSector);
+                        (ulong)(FSBlk.PartitionInfo.StartingSector + FSBlk.PartitionInfo.SectorCount), 1, BootSector);
                     bootSectorData = new NTFSBootSector(BootSector);
                 }
                 // A cluster size that differs from the one the block uses would make every LCN
