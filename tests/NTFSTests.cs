@@ -114,6 +114,12 @@ namespace Tests
             List<string> errors = Check(b => Encoding.ASCII.GetBytes("JUNK").CopyTo(b, BitConverter.ToInt64(b, 0x30) * 4096 + 3 * 1024), out status);
             Assert.Equal(new[] { "Cannot open file $Volume." }, errors);
 
+            // The update sequence number of the last sector of $LogFile's record (2), and of the root's index block.
+            errors = Check(b => b[BitConverter.ToInt64(b, 0x30) * 4096 + 2 * 1024 + 1022] ^= 0xFF, out status);
+            Assert.Equal(new[] { "Cannot open file $LogFile." }, errors);
+            errors = Check(b => { int i = 0; while (Encoding.ASCII.GetString(b, i, 4) != "INDX") i += 4096; b[i + 4094] ^= 0xFF; }, out status);
+            Assert.Equal(new[] { "Cannot read the contents of the directory .. Details: Index block: USN validation failed" }, errors);
+
             // The boot sector loses its OEM id.
             errors = Check(b => Array.Clear(b, 3, 8), out status);
             Assert.Single(errors);

@@ -134,7 +134,12 @@ namespace Tests
                 Assert.Equal(Part(Data, 0, 20 * 512), Clusters(s, 0, 20));
                 Assert.Equal(Part(Data, 7 * 512, 1024), Clusters(s, 7, 2));
                 Assert.Equal(Part(Data, 4000, 200), Linear(s, 4000, 200));
+                // Each part file is opened once, and closed with the space.
+                for (int i = 0; i < 3; i++)
+                    Assert.Equal(Part(Data, 8192, 512), Clusters(s, 16, 1));
+                Assert.Equal(1, OpenDescriptors(name + ".part002"));
             }
+            Assert.Equal(0, OpenDescriptors(name + ".part002"));
         }
 
         [Fact]

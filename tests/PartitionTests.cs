@@ -162,6 +162,10 @@ namespace Tests
             Assert.Contains("75% of the disk is not associated with any partition.", gap.Of(MsgType.fscmtNotify));
             Assert.Empty(gap.Of(MsgType.fscmtError));
 
+            // The extended partition and its EBR links hold the logical drives; only those count.
+            var ext = TestImages.Run(new PartitionCheckerJob(TestImages.Open("disk-ext5"), 0));
+            Assert.Contains("69% of the disk is not associated with any partition.", ext.Of(MsgType.fscmtNotify));
+
             var oob = TestImages.Run(new PartitionCheckerJob(TestImages.Open("disk-oob"), 0));
             Assert.Equal(new[] { "Partition 4096-12288 is out of disk bounds" }, oob.Of(MsgType.fscmtWarning));
             Assert.Contains(oob.Of(MsgType.fscmtNotify), m => m.StartsWith("Checking FAT partition at sector 2048."));

@@ -176,7 +176,13 @@ namespace Tests
             ContextBuilder b = new ContextBuilder(c, ScannedImage.Validators(), new List<PartitionFinder> { Finder });
             List<Tuple<uint, uint, ulong>> Reports = new List<Tuple<uint, uint, ulong>>();
             b.OnReportNotify += s => { lock (Reports) Reports.Add(Tuple.Create(b.CurrentAction, b.CurrentActionPercent, b.ScannerSpeed)); };
+            Assert.Equal(0ul, b.CurrentScannerPosition);
+            // A pause at once reaches the scanner before its reader has started; the reader runs ahead.
             b.Start();
+            b.Pause();
+            while (b.CurrentScannerPosition == 0)
+                Thread.Sleep(1);
+            b.Resume();
             b.WaitCompletion();
 
             Assert.Equal(new[] { "2048 2048 FAT12Partition", "36864 69632 FAT32Partition" },

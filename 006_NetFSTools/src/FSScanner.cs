@@ -54,6 +54,8 @@ namespace NetFSTools
 		{
 			get
 			{
+				if (__SpaceReader == null)
+					return 0;
 				return __SpaceReader.CurrentReaderPosition;
 			}
 		}
@@ -155,13 +157,15 @@ namespace NetFSTools
 		{
 			base.DoOnPause(Job);
 
-			__SpaceReader.Pause();
+			if (__SpaceReader.State == ManageableThreadJobState.Running)
+				__SpaceReader.Pause();
 		}
 
 		protected override void DoOnResume(ManagableThreadJob Job)
 		{
 			base.DoOnResume(Job);
-			__SpaceReader.Resume();
+			if (__SpaceReader.State == ManageableThreadJobState.Paused)
+				__SpaceReader.Resume();
 		}
 
 		protected override void JobProc(object _Context)

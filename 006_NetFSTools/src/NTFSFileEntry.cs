@@ -76,7 +76,7 @@ namespace NetFSTools
             UInt32 c = 1;
             UInt32 lim = __mft_record.usa_count;
             Int16? prev_usn = Marshal.ReadInt16(p, (int)us_ofs);
-            while (next_sec_off < r_size && c < lim)
+            while (next_sec_off <= r_size && c < lim)
             {
                 Int16 xusn = Marshal.ReadInt16(p, (int)next_sec_off - 2);
                 if (xusn != prev_usn)

@@ -49,7 +49,7 @@ namespace NetFSTools
 			uint UsaOffset		= UsaOfs;
 
 			short UsaValue		= Marshal.ReadInt16( __Segment.Data , (int)UsaOffset );
-			while( UsnOffset < DataSize && USNIndex < UsnCount )
+			while( UsnOffset <= DataSize && USNIndex < UsnCount )
 			{
 				short USN = Marshal.ReadInt16( __Segment.Data , (int) UsnOffset - 2 );
 				if( USN != UsaValue )

@@ -180,12 +180,10 @@ namespace NetFSTools
 					{
 						SliceSpace currentSlice;
 						currentSlice=__Slices[partIterator];
-						// A newly opened slice is not saved back into __Slices, so Dispose does
-						// not reach it.
 						if(currentSlice==null)
 						{
 							string currentSliceFileName=GetFileName(__FileName,partIterator);
-							currentSlice=new SliceSpace
+							currentSlice=__Slices[partIterator]=new SliceSpace
 								(currentSliceFileName,1,__CurrentSliceStart,__CurrentSliceEnd);
 						}
 					
@@ -204,7 +202,7 @@ namespace NetFSTools
 						if(currentSlice==null)
 						{
 							string currentSliceFileName=GetFileName(__FileName,partIterator);
-							currentSlice=new SliceSpace
+							currentSlice=__Slices[partIterator]=new SliceSpace
 								(currentSliceFileName,1,
 								 __CurrentSliceStart,__CurrentSliceEnd);
 						}

@@ -98,7 +98,8 @@ namespace NetFSTools
                 {
                     // Accumulated as partitions are enumerated, so a stop partway through
                     // understates the partitioned share of the disk.
-                    TotalDataSize += pi.Size;
+                    if (pi.PartitionType != EPartitionType.ExtendedPartition)
+                        TotalDataSize += pi.Size;
             
                     EnterPausableSection();
                     try
