@@ -184,6 +184,21 @@ namespace Tests
             TcpPacketGateway gateway = Gateway(StandIn.FreePorts(3));
             Assert.Throws<TcpCommunicationException>(() => gateway.ConnectToServer());
             Assert.False(gateway.IsConnected);
+            Assert.Throws<TcpCommunicationException>(() => new TcpPacketGateway("localhost", 1, 2, 3).ConnectToServer());
+        }
+
+        [Fact]
+        public void LosingTheUnitEndsInConnectionLost()
+        {
+            int[] ports = StandIn.FreePorts(3);
+            Process device = StandIn.Start("DiskSense.exe", ports);
+            TcpPacketGateway gateway = Gateway(ports);
+            gateway.ConnectToServer();
+            Assert.Equal(new byte[] { 1 }, gateway.Send(new byte[] { 1 }));
+            StandIn.Stop(device);
+            Assert.Throws<ServerConnectionLostException>(() => gateway.Send(new byte[] { 2 }));
+            Assert.Throws<ServerConnectionLostException>(() => gateway.Send(new byte[] { 3 }));
+            gateway.Stop();
         }
     }
 

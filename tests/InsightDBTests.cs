@@ -27,9 +27,13 @@ namespace Tests
                 db.Open();
                 Query(db, "DROP TABLE IF EXISTS ImagingSettings");
                 Query(db, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InsightDB.sql")));
-                Query(db, "INSERT INTO ImagingSettings (Id, Name, Value) VALUES (1, 'BlockSize', '256'), (2, 'Retries', '3'), (3, 'Verify', 'no')");
 
+                // New settings are stored as rows added to the table.
                 InsightDBDataSet.ImagingSettingsDataTable table = DBImagingSettings.GetImagingSettings();
+                Assert.Equal(0, table.Rows.Count);
+                foreach (object[] setting in new[] { new object[] { 1L, "BlockSize", "256" }, new object[] { 2L, "Retries", "3" }, new object[] { 3L, "Verify", "no" } })
+                    DBImagingSettings.UpdateImagingSettingsRow((InsightDBDataSet.ImagingSettingsRow)table.Rows.Add(setting));
+                Assert.Same(table, DBImagingSettings.GetImagingSettings());
                 Assert.Equal(3, table.Rows.Count);
                 Assert.Equal("3", table.Rows.Find(2L)["Value"]);
 

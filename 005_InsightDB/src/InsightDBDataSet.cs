@@ -55,7 +55,7 @@ namespace InsightDB
 namespace InsightDB.InsightDBDataSetTableAdapters
 {
     /// <summary>
-    /// Reads and updates the ImagingSettings table of the database that the connection string
+    /// Reads, inserts and updates the ImagingSettings table of the database that the connection string
     /// "InsightDB" in the program's config names.
     /// </summary>
     internal class ImagingSettingsTableAdapter : Component
@@ -72,6 +72,12 @@ namespace InsightDB.InsightDBDataSetTableAdapters
             update.Parameters.Add(new SqliteParameter("@Value", DbType.String, "Value"));
             update.Parameters.Add(new SqliteParameter("@Original_Id", DbType.Int64, 0, "Id", DataRowVersion.Original));
             __Adapter.UpdateCommand = update;
+
+            SqliteCommand insert = new SqliteCommand("INSERT INTO ImagingSettings (Id, Name, Value) VALUES (@Id, @Name, @Value)", connection);
+            insert.Parameters.Add(new SqliteParameter("@Id", DbType.Int64, "Id"));
+            insert.Parameters.Add(new SqliteParameter("@Name", DbType.String, "Name"));
+            insert.Parameters.Add(new SqliteParameter("@Value", DbType.String, "Value"));
+            __Adapter.InsertCommand = insert;
         }
 
         /// <summary>
@@ -84,7 +90,7 @@ namespace InsightDB.InsightDBDataSetTableAdapters
         }
 
         /// <summary>
-        /// Writes a changed row back to the database.
+        /// Writes a changed or added row back to the database.
         /// </summary>
         public int Update(DataRow DataRow)
         {

@@ -225,8 +225,8 @@ namespace Communication.Tcp
                     DontFragment = true, 
                     NoDelay = true
                 };
-                IPAddress hostIP = IPAddress.Parse(__ServerHost);
-                if (hostIP == null) {
+                IPAddress hostIP;
+                if (!IPAddress.TryParse(__ServerHost, out hostIP)) {
                     throw new TcpCommunicationException("Unable to parse host IP");
                 }
 
@@ -372,8 +372,7 @@ namespace Communication.Tcp
         /// <param name="socket">Проверяемый сокет</param>
         private void CheckSocketConnection(Socket socket) {
             if (!socket.Connected) {
-                // Reading RemoteEndPoint on a disconnected socket may itself throw.
-                throw new ServerConnectionLostException("Socket with port " + ((IPEndPoint)socket.RemoteEndPoint).Port + " lost connection");
+                throw new ServerConnectionLostException("Socket lost connection");
             }
 
 
@@ -422,6 +421,10 @@ namespace Communication.Tcp
             catch (System.IO.IOException e)
             {
                 throw new ServerConnectionLostException(e.Message);
+            }
+            catch (SocketException exc)
+            {
+                throw new ServerConnectionLostException(exc.Message);
             }
         }
 

@@ -116,9 +116,9 @@ namespace GUILib.Controls
 
                 String s_key = e.Key.ToString();
 
-                // Names of control keys such as Back or Left are longer than two characters and
-                // are let through unchecked.
-                if (s_key.Length > 2)
+                // Control keys are let through unchecked: their names, such as Back or Left, are
+                // longer than two characters, but for Up.
+                if (s_key.Length > 2 || e.Key == Key.Up)
                     return;
 
                 // Digit keys are named "D0" to "D9"; the prefix is removed so that only the digit
