@@ -109,7 +109,11 @@ namespace Common
                     }
                 }
             }
-            catch (Exception e) when (e is PingException || e is System.Net.Sockets.SocketException)
+            catch (PingException)
+            {
+                //no internet available
+            }
+            catch (System.Net.Sockets.SocketException)
             {
                 //no internet available
             }

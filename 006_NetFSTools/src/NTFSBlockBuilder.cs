@@ -13,15 +13,24 @@ namespace NetFSTools
         /// </summary>
         public class NTFSDataBulkInformation
         {
+            private ulong __LowestVCN;
+            private ulong __HighestVCN;
+
             public NTFSDataBulkInformation(ulong LowestVCN, ulong HighestVCN)
             {
-                this.LowestVCN = LowestVCN;
-                this.HighestVCN = HighestVCN;
+                __LowestVCN = LowestVCN;
+                __HighestVCN = HighestVCN;
             }
 
-            public ulong LowestVCN { get; }
+            public ulong LowestVCN
+            {
+                get { return __LowestVCN; }
+            }
 
-            public ulong HighestVCN { get; }
+            public ulong HighestVCN
+            {
+                get { return __HighestVCN; }
+            }
         }
 
         private IMFTEntryEnumerator __Enumerator;

@@ -24,13 +24,34 @@ namespace NetFSTools
 	[Serializable]
 	public class PartitionInfo
 	{
-		public ulong StartingSector { get; set; }
+		private ulong __StartingSector;
+		private ulong __SectorCount;
+		private EPartitionType __PartitionType;
+		private EPartitionStatus __Status;
 
-		public ulong SectorCount { get; set; }
+		public ulong StartingSector
+		{
+			get { return __StartingSector; }
+			set { __StartingSector = value; }
+		}
 
-		public EPartitionType PartitionType { get; set; }
+		public ulong SectorCount
+		{
+			get { return __SectorCount; }
+			set { __SectorCount = value; }
+		}
 
-		public EPartitionStatus Status { get; set; }
+		public EPartitionType PartitionType
+		{
+			get { return __PartitionType; }
+			set { __PartitionType = value; }
+		}
+
+		public EPartitionStatus Status
+		{
+			get { return __Status; }
+			set { __Status = value; }
+		}
 
 		/// <summary>
 		/// Size in bytes.

@@ -19,7 +19,6 @@
 #ifdef __linux__
 #include <linux/fs.h>
 #include <linux/hdreg.h>
-#include <scsi/sg.h>
 #endif
 
 #define EXPORT __attribute__((visibility("default")))
@@ -156,37 +155,17 @@ EXPORT int WriteDevice(intptr_t handle, uint64_t start_sector, uint32_t sector_c
 }
 
 /*
- * Reads the 512-byte ATA IDENTIFY DEVICE block of a drive: HDIO_GET_IDENTITY first, then an
- * ATA PASS-THROUGH (12) command through SG_IO. False when the device answers neither.
+ * Reads the 512-byte ATA IDENTIFY DEVICE block of a drive through HDIO_GET_IDENTITY. False when
+ * the device does not answer it.
  */
 EXPORT int WinATAReadIdentifySector(const char *device_name, void *buffer512)
 {
 #ifdef __linux__
 	int fd = open(device_name, O_RDONLY | O_NONBLOCK);
-	int ok = 0, err;
+	int ok, err;
 	if (fd < 0)
 		return 0;
-	if (ioctl(fd, HDIO_GET_IDENTITY, buffer512) == 0) {
-		ok = 1;
-	} else {
-		unsigned char cdb[12] = { 0xA1, 4 << 1, 0x0E, 0, 1, 0, 0, 0, 0, 0xEC, 0, 0 };
-		unsigned char sense[32];
-		sg_io_hdr_t io;
-		memset(&io, 0, sizeof(io));
-		io.interface_id = 'S';
-		io.cmdp = cdb;
-		io.cmd_len = sizeof(cdb);
-		io.dxfer_direction = SG_DXFER_FROM_DEV;
-		io.dxferp = buffer512;
-		io.dxfer_len = 512;
-		io.sbp = sense;
-		io.mx_sb_len = sizeof(sense);
-		io.timeout = 5000;
-		if (ioctl(fd, SG_IO, &io) == 0 && io.status == 0 && io.host_status == 0 && io.driver_status == 0)
-			ok = 1;
-		else
-			errno = EIO;
-	}
+	ok = ioctl(fd, HDIO_GET_IDENTITY, buffer512) == 0;
 	err = errno;
 	close(fd);
 	errno = err;
