@@ -74,6 +74,7 @@ namespace Tests
             Assert.False(withParameters.Equals(new CommandPacket("Identify", new object[] { 2, "x" })));
             Assert.False(plain.Equals(new CommandPacket("Reset")));
             Assert.False(plain.Equals(null));
+            Assert.False(plain.Equals("Identify"));
 
             Assert.Throws<ArgumentException>(() => new CommandPacket(""));
             Assert.Throws<ArgumentNullException>(() => new CommandPacket("Identify", (object[])null));

@@ -137,20 +137,33 @@ namespace Tests
         }
 
         [Fact]
-        public void ReplyWithAWrongSumFails()
+        public void SplitHeaderIsJoinedWrongSumAndCutReplyFail()
         {
-            // A device of the test's own that answers the request with a sum one off.
+            // A device of the test's own that answers three requests of 6 bytes each: with the header
+            // in two pieces, with a sum one off, and with 1 of 3 bytes before it closes the link.
             TcpListener[] device = StandIn.FreePorts(3).Select(p => new TcpListener(IPAddress.Loopback, p)).ToArray();
             foreach (TcpListener l in device)
                 l.Start();
             TcpPacketGateway gateway = Gateway(device.Select(l => ((IPEndPoint)l.LocalEndpoint).Port).ToArray());
             gateway.ConnectToServer();
             Socket link = device[1].AcceptSocket();
+            Action request = () => { byte[] b = new byte[6]; for (int n = 0; n < 6; ) n += link.Receive(b, n, 6 - n, SocketFlags.None); };
             Task answer = Task.Run(() => {
-                link.Receive(new byte[64]);
+                request();
+                link.Send(new byte[] { 1, 0 });
+                Thread.Sleep(200);
+                link.Send(new byte[] { 0, 0, 8, 8 });
+                request();
                 link.Send(new byte[] { 1, 0, 0, 0, 8, 7 });
+                request();
+                link.Send(new byte[] { 3, 0, 0, 0, 9, 4 });
+                link.Shutdown(SocketShutdown.Send);
             });
+            Assert.Equal(new byte[] { 8 }, gateway.Send(new byte[] { 7 }));
             Assert.Throws<TcpCommunicationException>(() => gateway.Send(new byte[] { 7 }));
+            Task cut = Task.Run(() => gateway.Send(new byte[] { 7 }));
+            AggregateException lost = Assert.Throws<AggregateException>(() => cut.Wait(10000));
+            Assert.IsType<ServerConnectionLostException>(lost.InnerException);
             answer.Wait();
             gateway.Stop();
             link.Close();

@@ -163,9 +163,10 @@ namespace Communication
 			if (obj == null)
 				return false;
 
-			// A direct cast, so passing any non-CommandPacket object throws InvalidCastException
-			// instead of returning false.
-			CommandPacket comPacket = (CommandPacket)obj;
+			CommandPacket comPacket = obj as CommandPacket;
+			if (comPacket == null)
+				return false;
+
 			if (!(__CommandName == null ? comPacket.__CommandName == null : __CommandName.Equals(comPacket.__CommandName)))
 				return false;
 

@@ -51,7 +51,7 @@ namespace Communication {
 			}
 
 			// The narrowing keeps the low 8 bits, so 300 becomes 44 and -1 becomes 255.
-			return (byte)Convert.ToInt16(value);
+			return (byte)Convert.ToInt64(value);
 		}
 
 		/// <summary>

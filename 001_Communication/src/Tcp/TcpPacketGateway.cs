@@ -196,8 +196,10 @@ namespace Communication.Tcp
         /// <param name="socket"></param>
         private void DisconnectSocket(Socket socket) {
             try {
-                if (socket != null && socket.Connected) {
-                    socket.Shutdown(SocketShutdown.Both);
+                if (socket != null) {
+                    // A socket whose link has already dropped is closed too, without a shutdown.
+                    if (socket.Connected)
+                        socket.Shutdown(SocketShutdown.Both);
                     socket.Close();
                     // Sets only the local copy of the reference, so the field still holds the
                     // closed socket.
@@ -215,9 +217,10 @@ namespace Communication.Tcp
         /// <param name="port">Порт для соединения</param>
         private void ConnectSocket(ref Socket socket, ushort port){
             if (socket != null && socket.Connected) {
-                // Disconnect with reuse is followed by creating a new socket anyway, and the old
-                // instance is dropped without Close.
+                // Disconnect with reuse is followed by creating a new socket anyway, so the old
+                // instance is closed.
                 socket.Disconnect(true);
+                socket.Close();
             }
             try {
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) {
@@ -236,6 +239,7 @@ namespace Communication.Tcp
                 // ConnectToServer per channel.
                 socket.SendTimeout = SEND_TIMEOUT;
             } catch (SocketException e) {
+                socket.Close();
                 throw new TcpCommunicationException("Unable to connect to the server: " + e.Message);
             }
         }
@@ -322,25 +326,19 @@ namespace Communication.Tcp
             try
             {
                 int readBytes = 0;
-                // Reads of 0 or 1 byte repeat. A read of 2-4 bytes sends a single byte 5 to the
-                // peer and leaves the loop, which then fails the length check below.
-                while (readBytes <= 1)
+                // A header split across TCP segments is read on until all 5 bytes have arrived.
+                while (readBytes < headerLength)
                 {
                     CheckSocketConnection(socket);
-                    readBytes = socket.Receive(headerBuffer, headerLength, SocketFlags.None);
-                    if (readBytes < 5 && readBytes > 0)
-                    {
-                        socket.Send(new byte[] { 5 });
-                    }
-                    else if (readBytes == 0)
+                    int got = socket.Receive(headerBuffer, readBytes, headerLength - readBytes, SocketFlags.None);
+                    if (got == 0)
                     {
                         // A zero-byte read means the peer closed the connection.
                         throw new ServerConnectionLostException("Socket with port " + ((IPEndPoint)socket.RemoteEndPoint).Port + " lost connection");
                     }
+                    readBytes += got;
                 }
             
-                // One Receive must return the whole 5-byte header; a header split across TCP
-                // segments is rejected rather than reassembled.
                 if (readBytes != headerLength) {
                     throw new TcpCommunicationException("readBytes != size");
                 }
@@ -467,11 +465,10 @@ namespace Communication.Tcp
 
                     readBytes += got;
 
-                    // A zero-byte read adds nothing, and the loop retries. CheckSocketConnection
-                    // is the only exit if the peer has closed.
+                    // A zero-byte read means the peer closed the connection.
                     if (got == 0)
                     {
-                        continue;
+                        throw new ServerConnectionLostException("Socket lost connection");
                     }
                     var buffer = new byte[got];
                     Array.Copy(dataBuffer, 0, buffer, 0, got);
