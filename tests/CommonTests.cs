@@ -240,6 +240,17 @@ namespace Tests
         }
 
         [Fact]
+        public void SuppressedExceptionOfTheFinishHandlerStillFinishesTheJob()
+        {
+            PlainJob job = new PlainJob();
+            job.SuppressJobException = true;
+            job.OnFinish += j => { throw new IOException("finish"); };
+            job.Run(null);
+            Assert.True(job.WaitCompletion(5000, false));
+            Assert.True(SpinWait.SpinUntil(() => job.State == ManageableThreadJobState.Finished, 5000));
+        }
+
+        [Fact]
         public void EventsRunOnTheThreadOfTheSyncronizationControl()
         {
             Control control = null;
@@ -255,8 +266,13 @@ namespace Tests
             ui.Start();
             Assert.True(ready.WaitOne(10000));
 
+            // A null control, then one replaced and disposed, leave the last control in place.
             PlainJob job = new PlainJob();
+            job.SyncronizationControl = null;
+            Control replaced = new Control();
+            job.SyncronizationControl = replaced;
             job.SyncronizationControl = control;
+            replaced.Dispose();
             job.SuppressJobException = true;
             Thread onStart = null, onException = null, onFinish = null;
             job.OnStart += j => onStart = Thread.CurrentThread;

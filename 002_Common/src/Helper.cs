@@ -101,11 +101,13 @@ namespace Common
                 {
                     // Runs only when the first reply is not Success; a PingException from the
                     // first host skips this fallback.
-                    Ping googlePing = new Ping();
-                    PingReply googleReply = googlePing.Send(GOOGLE_WEBSITE_URL);
-                    if ((googleReply != null) && (googleReply.Status == IPStatus.Success))
+                    using (Ping googlePing = new Ping())
                     {
-                        isInternetAvailable = true;
+                        PingReply googleReply = googlePing.Send(GOOGLE_WEBSITE_URL);
+                        if ((googleReply != null) && (googleReply.Status == IPStatus.Success))
+                        {
+                            isInternetAvailable = true;
+                        }
                     }
                 }
             }
@@ -116,6 +118,10 @@ namespace Common
             catch (System.Net.Sockets.SocketException)
             {
                 //no internet available
+            }
+            finally
+            {
+                pingSender.Dispose();
             }
             return isInternetAvailable;
         }
@@ -229,16 +235,12 @@ namespace Common
                 ASCIIEncoding encoding = new ASCIIEncoding();
                 byte[] postDataBuffer = encoding.GetBytes(postData);
                 request.ContentLength = postDataBuffer.Length;
-                Stream newStream = request.GetRequestStream();
-                newStream.Write(postDataBuffer, 0, postDataBuffer.Length);
-                newStream.Close();
+                using (Stream newStream = request.GetRequestStream())
+                    newStream.Write(postDataBuffer, 0, postDataBuffer.Length);
 
-                WebResponse response = request.GetResponse();
-                Stream responseStream = response.GetResponseStream();
-                StreamReader streamReader = new StreamReader(responseStream);
-                errorFlags.Append(streamReader.ReadToEnd());
-                response.Close();
-                streamReader.Close();
+                using (WebResponse response = request.GetResponse())
+                using (StreamReader streamReader = new StreamReader(response.GetResponseStream()))
+                    errorFlags.Append(streamReader.ReadToEnd());
             }
             catch (Exception)
             {

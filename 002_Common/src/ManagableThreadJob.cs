@@ -118,11 +118,15 @@ namespace Common
             {
                 __SyncControlSemaphore.WaitOne();
                 __WPFSyncronizationDispatcher = null;
+                // The control replaced no longer clears the field when it is disposed.
+                if (__SyncronizationControl != null)
+                    __SyncronizationControl.Disposed -= new EventHandler(__SyncronizationControl_Disposed);
                 __SyncronizationControl = value;
 
                 // Detaching on disposal makes later calls fall back to running directly on the job
                 // thread.
-                __SyncronizationControl.Disposed += new EventHandler(__SyncronizationControl_Disposed);
+                if (__SyncronizationControl != null)
+                    __SyncronizationControl.Disposed += new EventHandler(__SyncronizationControl_Disposed);
 
                 __SyncControlSemaphore.Release();
             }
@@ -338,12 +342,14 @@ namespace Common
 
             try
             {
-                if (__SyncronizationControl != null)
+                // Read once, as the control's Disposed handler may clear the field meanwhile.
+                Control SyncControl = __SyncronizationControl;
+                if (SyncControl != null)
                 {
                     // A disposing control cannot marshal calls, so the delegate runs on the
                     // caller's thread.
-                    if (!__SyncronizationControl.Disposing && !__SyncronizationControl.IsDisposed)
-                        return __SyncronizationControl.Invoke(D, args);
+                    if (!SyncControl.Disposing && !SyncControl.IsDisposed)
+                        return SyncControl.Invoke(D, args);
                     else
                         return D.DynamicInvoke(args);
                 }
@@ -423,10 +429,11 @@ namespace Common
                 }
                 catch (Exception exp)
                 {
-                    DoUnhandledException(exp);
+                    // The job is finished before the exception goes on, which
+                    // DoUnhandledException does only where SuppressJobException is not set.
                     __FinishEvent.Set();
-                    // Rethrowing this way replaces the original stack trace.
-                    throw exp;
+                    __State = ManageableThreadJobState.Finished;
+                    DoUnhandledException(exp);
                 }
                 __State = ManageableThreadJobState.Finished;
             }
