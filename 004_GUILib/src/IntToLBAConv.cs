@@ -16,7 +16,7 @@ namespace GUILib
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             if (!(value is string))
-                return 0;
+                return 0.0;
 
             String s = (string)value;
             double ret;
