@@ -140,6 +140,9 @@ namespace Tests
                 Assert.Equal(1, OpenDescriptors(name + ".part002"));
             }
             Assert.Equal(0, OpenDescriptors(name + ".part002"));
+            // Clusters of 2048 bytes: clusters 1 and 2 span the first two parts.
+            using (OSSlicedFileSpace s = new OSSlicedFileSpace(name, 4096, Data.Length, 2048))
+                Assert.Equal(Part(Data, 2048, 4096), Clusters(s, 1, 2));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Common;
 using NetFSTools;
 using Xunit;
 
@@ -34,8 +35,8 @@ namespace Tests
             return D;
         }
 
-        // Scans the image for MFT records and builds the block of its NTFS partition.
-        static FileSystemBlock ScanAndBuild(string Image, PartitionInfo Partition = null)
+        // Scans the image for MFT records and builds the block of its NTFS partition, read through Through if given.
+        static FileSystemBlock ScanAndBuild(string Image, PartitionInfo Partition = null, Func<IClusterSpace, IClusterSpace> Through = null)
         {
             OSFileSpace Disk = new OSFileSpace(Image, OSFileOpenMode.omReadOnly, 512);
             FSScannerContext Context = new FSScannerContext(Disk, 512);
@@ -44,7 +45,7 @@ namespace Tests
             Scanner.Start();
             Scanner.WaitCompletion();
             return new NTFSBlockBuilder(new ScannerMFTEnumerator(Context, 512))
-                .Build(Disk, Partition ?? PartitionTable.EnumPartitions(Disk).First());
+                .Build(Through == null ? Disk : Through(Disk), Partition ?? PartitionTable.EnumPartitions(Disk).First());
         }
 
         class Outcome
@@ -54,7 +55,8 @@ namespace Tests
         }
 
         // Runs a RecoverJob into Folder; SelectOnly null recovers all, otherwise only the named items.
-        static Outcome Recover(FileSystemBlock Block, string Folder, string[] SelectOnly = null, bool StopAfterFirst = false)
+        // WhileRunning is called once the job has started.
+        static Outcome Recover(FileSystemBlock Block, string Folder, string[] SelectOnly = null, bool StopAfterFirst = false, Action<RecoverJob> WhileRunning = null)
         {
             Outcome R = new Outcome();
             RecoverJob Job = new RecoverJob(0);
@@ -76,6 +78,8 @@ namespace Tests
             };
             Job.OnRecoverFileError += (S, B, Item, Name, E) => R.Errors.Add(Tuple.Create(((FSFileItem)Item).Name, Name, E));
             Job.Start(Block, Config);
+            if (WhileRunning != null)
+                WhileRunning(Job);
             Job.WaitCompletion();
             return R;
         }
@@ -144,6 +148,30 @@ namespace Tests
             R = Recover(Block, Stopped, null, true);
             Assert.Single(R.Ok);
             Assert.Single(Directory.GetFiles(Stopped));
+        }
+
+        [Fact]
+        public void StopWhileAFileIsCopiedFailsAndDeletesIt()
+        {
+            // frag.bin is copied in 1 MiB chunks; the read of its second chunk waits at a gate for the stop.
+            byte[] Disk = File.ReadAllBytes(Image), Chunk = Original("frag.bin").Skip(1 << 20).Take(512).ToArray();
+            int Sector = 0;
+            while (!Chunk.SequenceEqual(new ArraySegment<byte>(Disk, Sector * 512, 512)))
+                Sector++;
+            GateSpace Gate = null;
+            FileSystemBlock Block = ScanAndBuild(Image, null, D => Gate = new GateSpace(D, (ulong)Sector));
+            string Folder = TempDir();
+
+            Outcome R = Recover(Block, Folder, new[] { "frag.bin" }, false, Job =>
+            {
+                Assert.True(Gate.Reached.WaitOne(60000));
+                Job.Stop();
+                Gate.Open();
+            });
+
+            Assert.Empty(R.Ok);
+            Assert.Equal("frag.bin", Assert.Single(R.Errors).Item1);
+            Assert.False(File.Exists(Path.Combine(Folder, "frag.bin")));
         }
 
         [Fact]

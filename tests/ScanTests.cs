@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
 using System.Threading;
 using Common;
 using NetFSTools;
@@ -151,6 +154,12 @@ namespace Tests
             Blank.FillZero(0, (uint)Image.Bytes.Length);
             m.Position = 0;
             Assert.Equal(0, new FSScannerContext(m, Blank).Validate());
+
+            // A stream that holds another type is refused before an object of it is made.
+            m = new MemoryStream();
+            new BinaryFormatter().Serialize(m, new Version(1, 2));
+            m.Position = 0;
+            Assert.Throws<SerializationException>(() => new FSScannerContext(m, c.Space));
         }
 
         [Fact]
@@ -166,6 +175,18 @@ namespace Tests
             Assert.Contains(Indx[0] - ScannedImage.NTFSStart, c.EnumDirectoryPlacements(typeof(INDXRecordValidator)));
             uint Photo = c.FileSignatureSectors[1].EnumItems().Single(s => s > ScannedImage.NTFSStart && s < ScannedImage.FAT32Start);
             Assert.Contains(Photo - ScannedImage.NTFSStart, c.FilePlacementSectors[1].EnumItems());
+
+            // photo.jpg's record in a buffer that ends where the record ends still gives its file information.
+            uint Record = Image.SectorsWithMagic("FILE").First(r => Encoding.Unicode.GetString(Image.Bytes, (int)r * 512, 1024).Contains("photo.jpg"));
+            Segment Entry = new Segment(1024);
+            Helper.CopyBytesToSegment(Image.Bytes.Skip((int)Record * 512).Take(1024).ToArray(), Entry);
+            bool IsDirectory = false, IsDeleted = false;
+            string Name = null;
+            ulong Start = 0;
+            uint ClusterSize = 0, Skip = 0;
+            int Preferred = -1;
+            Assert.True(new MFTRecordValidator().GetFileBaseInformation(Entry, 0, c, ref IsDirectory, ref IsDeleted, ref Name, ref Start, ref ClusterSize, ref Skip, ref Preferred));
+            Assert.Equal("photo.jpg", Name);
         }
 
         [Fact]

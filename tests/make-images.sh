@@ -125,12 +125,12 @@ part_fat32() (
     mkfs.fat -F 32 -s 1 fat32.img >/dev/null
 )
 
-# NTFS (2 MiB), FAT16 (3 MiB) and FAT12 (1 MiB) primaries filling the disk after sector 63.
+# NTFS (2 MiB), FAT16 (3 MiB, LBA type 0x0E) and FAT12 (1 MiB) primaries filling the disk after sector 63.
 part_disk_mixed() (
     cd images
     rm -f disk-mixed.img vol-ntfs.tmp vol-fat16.tmp vol-fat12.tmp
     truncate -s $((12351 * 512)) disk-mixed.img
-    printf 'start=63,size=4096,type=7\nstart=4159,size=6144,type=6\nstart=10303,size=2048,type=1\n' \
+    printf 'start=63,size=4096,type=7\nstart=4159,size=6144,type=e\nstart=10303,size=2048,type=1\n' \
         | sfdisk -q disk-mixed.img
     truncate -s 2M vol-ntfs.tmp
     mkntfs -F -Q -q -p 63 vol-ntfs.tmp >/dev/null 2>&1

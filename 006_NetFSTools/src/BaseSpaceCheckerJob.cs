@@ -163,6 +163,7 @@ namespace NetFSTools
 					EnterPausableSection();
 					if(IsStopping)
 					{
+						LeavePausableSection();
 						break;
 					}
 					LeavePausableSection();
@@ -385,8 +386,9 @@ namespace NetFSTools
 				}
 
 			}
-			catch
+			catch(Exception ex)
 			{
+				Emit(ESpaceCheckerMessageType.fscmtError,"Error checking meta files. Details: "+ex.Message);
 			}
 			SetupPercent(100);
 		}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Common;
 
@@ -35,6 +36,37 @@ namespace NetFSTools
 			public PooledStorage<PartitionInfo> Partitions;
 		}
 
+		/// <summary>
+		/// Admits only the types a saved context is made of: this assembly's own, and mscorlib's
+		/// primitive values and generic collections of admitted types. Any other type in the stream
+		/// stops the load before an object of it is made.
+		/// </summary>
+		sealed class ContextBinder : SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				Type t = Type.GetType(typeName + ", " + assemblyName);
+				if (!Admitted(t))
+					throw new SerializationException("A scanner context holds no " + typeName);
+				return t;
+			}
+
+			static bool Admitted(Type t)
+			{
+				if (t == null)
+					return false;
+				if (t.IsArray)
+					return Admitted(t.GetElementType());
+				if (t.Assembly != typeof(FSScannerContext).Assembly &&
+					!(t.Assembly == typeof(object).Assembly && (t.IsPrimitive || t.Namespace == "System.Collections.Generic")))
+					return false;
+				foreach (Type a in t.GetGenericArguments())
+					if (!Admitted(a))
+						return false;
+				return true;
+			}
+		}
+
 		public FSScannerContext(ILinearSpace Space, uint SectorSize)
 		{
 			__Space = Space;
@@ -46,6 +78,7 @@ namespace NetFSTools
 			__Space = Space;
 
 			BinaryFormatter f = new BinaryFormatter();
+			f.Binder = new ContextBinder();
 
 			ScannerContextData d = (ScannerContextData)f.Deserialize(LoadFrom);
 

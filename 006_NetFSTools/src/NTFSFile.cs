@@ -40,10 +40,10 @@ namespace NetFSTools
 			{
 				if (!IsCompletellyDefined)
 				{
-					// foreach runs over MFTRefs directly, so InitializeWithEntry must not add new
+					// foreach runs over a copy of MFTRefs, as InitializeWithEntry may add new
 					// references during this loop. Any reference it finds is picked up on the next
 					// pass instead.
-					foreach (UInt64 refID in MFTRefs)
+					foreach (UInt64 refID in new List<ulong>(MFTRefs))
 					{
 						if (!__Entries.ContainsKey(refID))
 						{

@@ -150,8 +150,7 @@ namespace NetFSTools
 		}
 
 		/// <summary>
-		/// The slice boundaries are in units of __FileSliceSize, and startPos and bytesLeft are
-		/// scaled by 512, so both need to be in the same unit before this is changed.
+		/// The slice boundaries are in bytes, like startPos and bytesLeft.
 		/// </summary>
 		public void ReadClusters(ulong StartCluster, uint ClusterCount, Segment Destination)
 		{
@@ -162,9 +161,9 @@ namespace NetFSTools
 			long __CurrentSliceStart=__CurrentSliceId*__FileSliceSize;
 			long __CurrentSliceEnd=__CurrentSliceId*__FileSliceSize+__FileSliceSize-1;
 			int partIterator=__CurrentSliceId;
-			// Convert sectors to bytes
-			long startPos=((long)StartCluster)*512;
-			long bytesLeft=ClusterCount*512;
+			// Convert clusters to bytes
+			long startPos=((long)StartCluster)*__DefaultClusterSize;
+			long bytesLeft=(long)ClusterCount*__DefaultClusterSize;
 			bool isFirstCiteration=false;
 			// The loop goes until the request finishes inside one slice; the else branch only
 			// moves the current slice to the one that holds startPos.

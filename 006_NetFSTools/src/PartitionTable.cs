@@ -28,6 +28,7 @@ namespace NetFSTools
                     break;
                 case 0x04: // FAT16,CHS
                 case 0x06: // FATBIG,CHS
+                case 0x0E: // FATBIG,LBA
                 case 0x14: // FAT16,CHS,Hidden
                 case 0x16: // FATBIG,CHS,Hidden
                 case 0x86:

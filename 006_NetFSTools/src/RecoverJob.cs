@@ -120,10 +120,10 @@ namespace NetFSTools
 
                 while (DataSizeLeft > 0)
                 {
-                    // Stopping is checked only between chunks. The chunks already written stay in
-                    // the target file.
+                    // Stopping is checked only between chunks. A stop fails the file, so the fail
+                    // action below deals with the chunks already written.
                     if (IsStopping)
-                        break;
+                        throw new IOException("Recovery stopped");
                     // The buffer is shared by every file in the job. Holding its lock for one
                     // chunk keeps other users out between the read and the write.
                     Monitor.Enter(RecoverBuffer);
@@ -174,10 +174,10 @@ namespace NetFSTools
                 // The handle is closed before the fail action runs, so that action can delete the
                 // partial file while it is no longer open.
                 CloseDevice(FileHandle);
-                Config.ActionOnRecoveryFail(Item, RecoverTargetName, E);
                 // Marking the handle invalid stops the finally block from closing it a second
-                // time.
+                // time, even where the fail action throws.
                 FileHandle = new IntPtr(-1);
+                Config.ActionOnRecoveryFail(Item, RecoverTargetName, E);
                 throw E;
             }
             finally

@@ -285,9 +285,9 @@ namespace NetFSTools  {
             if ((usa_offset & 7) != 0) {
                 return EStructureValidationStatus.Invalid;
             }
-            // TagValue receives the 16-bit value at offset 6 so that records can be told apart
-            // later.
-            TagValue = (uint)Marshal.ReadInt16(Data.Data, 6); // MFT record number
+            // TagValue receives the record number at offset 0x2C so that records can be told
+            // apart later.
+            TagValue = (uint)Marshal.ReadInt32(Data.Data, 0x2C); // MFT record number
             return EStructureValidationStatus.LooksLike;
         }
 
@@ -307,7 +307,7 @@ namespace NetFSTools  {
             bool retvalue = false;
             // The whole MFT entry must fit inside the buffer past StructureOffset. Otherwise the
             // method returns false and leaves every ref argument untouched.
-            if (StructureOffset + CommonConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE < StructureContainingBuffer.Size) {
+            if (StructureOffset + CommonConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE <= StructureContainingBuffer.Size) {
                 retvalue = true;
 
                 try {
@@ -702,13 +702,13 @@ namespace NetFSTools  {
                     BootSector = new Segment(BootSector, 0, 512);
                 }
                 NTFSBootSector bootSectorData = null;
-                // If the first cluster does not parse as a boot sector, the cluster at
-                // StartingSector + SectorCount on the disk is tried instead.
+                // If the first cluster does not parse as a boot sector, the backup copy in the
+                // last sector of the partition is tried instead.
                 try {
                     bootSectorData = new NTFSBootSector(BootSector);
                 } catch {
                     FSBlk.DiskSpace.ReadClusters(
-                        (ulong)(FSBlk.PartitionInfo.StartingSector + FSBlk.PartitionInfo.SectorCount), 1, BootSector);
+                        (ulong)(FSBlk.PartitionInfo.StartingSector + FSBlk.PartitionInfo.SectorCount - 1), 1, BootSector);
                     bootSectorData = new NTFSBootSector(BootSector);
                 }
                 // A cluster size that differs from the one the block uses would make every LCN
