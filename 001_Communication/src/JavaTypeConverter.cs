@@ -19,9 +19,7 @@ namespace Communication {
 
 			// Convert.ToInt64 followed by the cast keeps only the low 32 bits; for example -1
 			// becomes 4294967295.
-			uint returnValue = (uint)Convert.ToInt64(value);
-
-			return returnValue;
+			return (uint)Convert.ToInt64(value);
 		}
 
 		/// <summary>
@@ -35,9 +33,7 @@ namespace Communication {
 			}
 
 			// The narrowing keeps the low 16 bits, so 65537 becomes 1 and -1 becomes 65535.
-			ushort returnValue = (ushort)Convert.ToInt32(value);
-
-			return returnValue;
+			return (ushort)Convert.ToInt32(value);
 		}
 
 		/// <summary>

@@ -77,8 +77,7 @@ namespace Common
         {
             // Matches only the dotted four-group shape; each group may be up to 999, so use
             // IsIPAddressValid for range checks.
-            Regex ipAddressRegex = new Regex(@"\b(?:\d{1,3}\.){3}\d{1,3}\b", RegexOptions.Compiled);
-            return ipAddressRegex;
+            return new Regex(@"\b(?:\d{1,3}\.){3}\d{1,3}\b", RegexOptions.Compiled);
         }
 
         /// <summary>
@@ -210,8 +209,7 @@ namespace Common
             IPAddress ipOut = null;
             // IPAddress.TryParse also accepts IPv6 text and short forms, not just four dotted
             // groups.
-            bool res = IPAddress.TryParse(ipAddress.ToString(), out ipOut);
-            return res;
+            return IPAddress.TryParse(ipAddress, out ipOut);
         }
 
         /// <summary>

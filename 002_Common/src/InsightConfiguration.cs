@@ -81,7 +81,7 @@ namespace Common
         /// </summary>
         public string DiskSenseIp {
             get {
-                return __DiskSenseIp.ToString();
+                return __DiskSenseIp;
             }
             // Null is stored as an empty string so the getter and SaveXml never see null.
             set {

@@ -174,8 +174,7 @@ namespace Communication.Tcp
             get {
                 // The gateway counts as connected only when every socket is connected, so losing
                 // one channel makes CheckSocketConnection fail on all of them.
-                bool ret = __SendReceiveSocket != null && __SendReceiveSocket.Connected && __GPIOSocket != null && __GPIOSocket.Connected && (!__CreateNotificationConnection || (__NotifySocket != null && __NotifySocket.Connected));
-                return ret;
+                return __SendReceiveSocket != null && __SendReceiveSocket.Connected && __GPIOSocket != null && __GPIOSocket.Connected && (!__CreateNotificationConnection || (__NotifySocket != null && __NotifySocket.Connected));
             }
         }
 
@@ -581,8 +580,7 @@ namespace Communication.Tcp
             // The request and its reply share the request/response socket buffers; calls must not
             // overlap.
             SendWithoutAnswer(byteData);
-            byte[] bytes = WaitForAnswer(__SendReceiveSocket);
-            return bytes;
+            return WaitForAnswer(__SendReceiveSocket);
         }
 
         /// <summary>
@@ -600,8 +598,7 @@ namespace Communication.Tcp
 
             SendHeader(__GPIOSocket, __GPIOHeader, byteData);
             SendData(__GPIOSocket, __GPIOData, byteData);
-            byte[] bytes = WaitForAnswer(__GPIOSocket);
-            return bytes;
+            return WaitForAnswer(__GPIOSocket);
         }
 
         /// <summary>
@@ -657,8 +654,7 @@ namespace Communication.Tcp
             }
             
 
-            byte[] bytes = ListenInternal(socket, headerBuffer, dataBuffer, false);         
-            return bytes;
+            return ListenInternal(socket, headerBuffer, dataBuffer, false);         
         }
 
         /// <summary>
