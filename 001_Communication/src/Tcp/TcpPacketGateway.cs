@@ -252,8 +252,8 @@ namespace Communication.Tcp
         private void CheckAcceptedData(byte[] byteData, TcpPacketHeader header) {
             // This is a one-byte checksum over the payload, not a real CRC32, and it must match
             // the sender's ProcessSimpleSum exactly.
-            byte computedCrc32 = Crc32Calculator.ProcessSimpleSum(byteData);
-            if (computedCrc32 != header.Crc32) {
+            byte computedChecksum = ChecksumCalculator.ProcessSimpleSum(byteData);
+            if (computedChecksum != header.Checksum) {
                 throw new TcpCommunicationException("computedCrc32 != header.Crc32");
             }
         }
@@ -264,13 +264,13 @@ namespace Communication.Tcp
         /// <param name="data">Данные для подсчета контрольной суммы</param>
         /// <param name="headerBuffer">Значение заголовка пакета</param>
         private void CreateHeader(byte[] data, byte[] headerBuffer) {
-            byte crc32 = Crc32Calculator.ProcessSimpleSum(data);
+            byte checksum = ChecksumCalculator.ProcessSimpleSum(data);
             // Header layout: bytes 0-3 hold the payload length from BitConverter (machine byte
             // order, little-endian on x86), and byte 4 holds the checksum. For example, a 10-byte
             // payload gives 0A 00 00 00 followed by the checksum.
             byte[] size = BitConverter.GetBytes(data.Length);
             Array.Copy(size, 0, headerBuffer, 0, size.Length);
-            headerBuffer[size.Length] = crc32;
+            headerBuffer[size.Length] = checksum;
         }
 
         /// <summary>
@@ -352,9 +352,9 @@ namespace Communication.Tcp
                     throw new TcpCommunicationException("messageSize < 0");
                 }
 
-                byte crc32 = headerBuffer[size.Length];
+                byte checksum = headerBuffer[size.Length];
                 
-                header = new TcpPacketHeader(messageSize, crc32);
+                header = new TcpPacketHeader(messageSize, checksum);
             }
             catch (System.IO.IOException e)
             {

@@ -18,12 +18,12 @@ namespace Communication.Tcp
 
         private readonly int __Length;
 
-        private readonly byte __Crc32;
+        private readonly byte __Checksum;
 
-        public TcpPacketHeader(int length, byte crc32)
+        public TcpPacketHeader(int length, byte checksum)
         {
             __Length = length;
-            __Crc32 = crc32;
+            __Checksum = checksum;
         }
 
         /// <summary>
@@ -36,8 +36,8 @@ namespace Communication.Tcp
         /// <summary>
         /// One-byte sum of the payload
         /// </summary>
-        public byte Crc32 {
-            get { return __Crc32; }
+        public byte Checksum {
+            get { return __Checksum; }
         }
     }
 }

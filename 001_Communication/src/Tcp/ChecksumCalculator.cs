@@ -1,9 +1,9 @@
 namespace Communication.Tcp
 {
     /// <summary>
-    /// Packet checksum: despite the name, a one-byte simple sum.
+    /// Packet checksum: a one-byte simple sum.
     /// </summary>
-    internal static class Crc32Calculator
+    internal static class ChecksumCalculator
     {
         /// <summary>
         /// Sum of all bytes modulo 256; 0 for an empty array.
