@@ -264,8 +264,8 @@ namespace Communication
 				// Strips the trailing "[]" from the full name, so "System.Int32[]" checks
 				// "System.Int32". A jagged array such as "System.Int32[][]" checks
 				// "System.Int32[]" and yields false.
-				string array = type.FullName.Substring(0, type.FullName.Length - 2);
-				return IsSimpleType(array);
+				string elementTypeName = type.FullName.Substring(0, type.FullName.Length - 2);
+				return IsSimpleType(elementTypeName);
 			}
 
 			return false;
@@ -287,8 +287,8 @@ namespace Communication
             Type objectType = Type.GetType(typeName, false);
 
             if (objectType != null && objectType.IsArray) {
-                string array = objectType.FullName.Substring(0, objectType.FullName.Length - 2);
-				return IsSimpleType(array);
+                string elementTypeName = objectType.FullName.Substring(0, objectType.FullName.Length - 2);
+				return IsSimpleType(elementTypeName);
 			}
 
 			return false;

@@ -384,12 +384,12 @@ namespace Common
             }
         }
 
-        public static void DoOnUnhandledException(ManagableThreadJob mObj, Exception e)
+        public static void DoOnUnhandledException(ManagableThreadJob Job, Exception e)
         {
             System.Console.WriteLine(e);
             if (OnUnhandledException != null)
             {
-                OnUnhandledException(mObj, e);
+                OnUnhandledException(Job, e);
             }
             else
             {

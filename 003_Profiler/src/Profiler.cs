@@ -38,15 +38,15 @@ namespace Profiler
             // Overwrites any earlier profiling.log in the working directory.
             StreamWriter sw = new StreamWriter("profiling.log");
             sw.WriteLine("Operations, TimesCalled, Total in Ticks, Avg in Tick, Total in Ms, Avg in Ms");
-            long timerTicks = 0;
-            Timers.QueryPerformanceFrequency(ref timerTicks);
+            long ticksPerSecond = 0;
+            Timers.QueryPerformanceFrequency(ref ticksPerSecond);
 
             foreach (string key in samples.Keys)
             {
                 // Every count is at least 1 here, since only stopped operations have entries.
                 // Integer division truncates: at 3,000,000 ticks/s, 10,000 ticks gives 10,000 /
                 // 3000 = 3ms.
-                sw.WriteLine("{0}, {1}, {2}, {3}, {4}ms, {5}ms", key, samplesTimes[key], samples[key], samples[key] / samplesTimes[key], samples[key] / (timerTicks / 1000), (samples[key] / samplesTimes[key]) / (timerTicks / 1000));
+                sw.WriteLine("{0}, {1}, {2}, {3}, {4}ms, {5}ms", key, samplesTimes[key], samples[key], samples[key] / samplesTimes[key], samples[key] / (ticksPerSecond / 1000), (samples[key] / samplesTimes[key]) / (ticksPerSecond / 1000));
             }
 
             sw.Close();
