@@ -6,8 +6,8 @@
 // connection with a packet computed from it: its payload echoed under a freshly computed header.
 // On the request/response and GPIO ports that is the reply the gateway waits for; on the notify
 // port it is the one notification sent back for each packet.
-// The gateway takes a header in a single Receive (a short read makes it send one byte 5 back and
-// fail), so each answer goes out in one write. A packet whose sum does not match drops the link.
+// The gateway reads a header on until all 5 bytes have arrived; each answer goes out in one
+// write. A packet whose sum does not match drops the link.
 using System;
 using System.Net;
 using System.Net.Sockets;
