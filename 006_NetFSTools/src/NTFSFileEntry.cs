@@ -32,13 +32,13 @@ namespace NetFSTools
                     magic == NTFS_RECORD_TYPES.magic_INDX);
         }
 
-        public NTFSFileEntry(Segment XSegment, UInt32 ASectorSize, bool CloneSegment, UInt64 AMFTRef)
+        public NTFSFileEntry(Segment ASegment, UInt32 ASectorSize, bool CloneSegment, UInt64 AMFTRef)
         {
             __MFTRef = AMFTRef;
             if (CloneSegment)
-                __Segment = (Segment)XSegment.Clone();
+                __Segment = (Segment)ASegment.Clone();
             else
-                __Segment = XSegment;
+                __Segment = ASegment;
             UInt32 r_size = (UInt32)__Segment.Size;
             IntPtr p = __Segment.Data;
 
@@ -52,8 +52,8 @@ namespace NetFSTools
 
             __mft_record = (MFT_RECORD)Marshal.PtrToStructure(p, typeof(MFT_RECORD));
 
-            NTFS_RECORD_TYPES xmagic = __mft_record.magic;
-            if (!is_valid_mft_magic(xmagic))
+            NTFS_RECORD_TYPES magic = __mft_record.magic;
+            if (!is_valid_mft_magic(magic))
                 throw new NTFSException("Invalid MFT file entry type: " + __mft_record.magic);
 
             if ((__mft_record.attrs_offset & 7) != 0)
@@ -68,18 +68,17 @@ namespace NetFSTools
             if (us_ofs + us_count * 2 > r_size)
                 throw new NTFSException("Invalid usa_ofs/usa_count: " + __mft_record.usa_ofs + "/" + __mft_record.usa_count);
 
-            if (xmagic == NTFS_RECORD_TYPES.magic_BAAD ||
-                xmagic == NTFS_RECORD_TYPES.magic_NULL)
+            if (magic == NTFS_RECORD_TYPES.magic_BAAD ||
+                magic == NTFS_RECORD_TYPES.magic_NULL)
                 return;
             
             UInt32 next_sec_off = ASectorSize;
             UInt32 c = 1;
-            UInt32 lim = __mft_record.usa_count;
-            Int16? prev_usn = Marshal.ReadInt16(p, (int)us_ofs);
-            while (next_sec_off <= r_size && c < lim)
+            Int16 usn = Marshal.ReadInt16(p, (int)us_ofs);
+            while (next_sec_off <= r_size && c < us_count)
             {
-                Int16 xusn = Marshal.ReadInt16(p, (int)next_sec_off - 2);
-                if (xusn != prev_usn)
+                Int16 sector_usn = Marshal.ReadInt16(p, (int)next_sec_off - 2);
+                if (sector_usn != usn)
                 {
                     throw new NTFSException("USN validation failed");
                 }
@@ -95,7 +94,7 @@ namespace NetFSTools
             if (IsBaseEntry)
                 __IsCompleteDescriptor = true;
 
-            NTFSTransport transportoid;
+            NTFSTransport transport;
             do
             {
                 if (off + 4 > r_size)
@@ -121,8 +120,8 @@ namespace NetFSTools
 
                 if (non_resident != 0)
                 {
-                    transportoid = new NTFSNonResidentTransport(__Segment, off);
-                    __NonResidentTransports.Add((NTFSNonResidentTransport)transportoid);
+                    transport = new NTFSNonResidentTransport(__Segment, off);
+                    __NonResidentTransports.Add((NTFSNonResidentTransport)transport);
 
                     if (attr_type == ATTR_TYPES.AT_ATTRIBUTE_LIST)
                     {                        
@@ -131,15 +130,15 @@ namespace NetFSTools
                 }
                 else
                 {
-                    var resident_transportoid = new NTFSResidentTransport(__Segment, off);
-                    __ResidentTransports.Add(resident_transportoid);
-                    transportoid = resident_transportoid;
+                    var resident_transport = new NTFSResidentTransport(__Segment, off);
+                    __ResidentTransports.Add(resident_transport);
+                    transport = resident_transport;
 
                 }
 
-                off += transportoid.Length;
-                __AttrTransports.Add(transportoid);
-            } while (transportoid.Length > 0);
+                off += transport.Length;
+                __AttrTransports.Add(transport);
+            } while (transport.Length > 0);
         }
 
         public UInt32 DetermineClusterSize()
@@ -270,20 +269,20 @@ namespace NetFSTools
 
         public String DetermineFileName()
         {
-            String longname = null; ;
+            String aliasName = null;
             foreach (NTFSResidentTransport t in __ResidentTransports)
             {
                 if (t.Type == ATTR_TYPES.AT_FILE_NAME)
                 {
-                    NTFSFileNameAttr nttr = new NTFSFileNameAttr(t.Segment, t.Offset + t.ValueOffset, t.ValueLength, 0);                                        
-                    if (!nttr.IsAlias)
-                        return nttr.FileName;
+                    NTFSFileNameAttr nameAttr = new NTFSFileNameAttr(t.Segment, t.Offset + t.ValueOffset, t.ValueLength, 0);                                        
+                    if (!nameAttr.IsAlias)
+                        return nameAttr.FileName;
 
-                    longname = nttr.FileName;
+                    aliasName = nameAttr.FileName;
                 }
             }
 
-            return longname;
+            return aliasName;
         }
 
         public UInt64 DetermineDataStartCluster()
@@ -377,8 +376,7 @@ namespace NetFSTools
             {
                 if (x.Type == ATTR_TYPES.AT_FILE_NAME)
                 {
-                    NTFSFileNameAttr atrr = new NTFSFileNameAttr(Segment, x.Offset + x.ValueOffset, x.ValueLength, MFTRef);
-                    yield return atrr;
+                    yield return new NTFSFileNameAttr(Segment, x.Offset + x.ValueOffset, x.ValueLength, MFTRef);
                 }
             }
         }
@@ -389,8 +387,7 @@ namespace NetFSTools
             {
                 if (x.Type == ATTR_TYPES.AT_INDEX_ROOT)
                 {
-                    NTFSIndexRootAttr atrr = new NTFSIndexRootAttr(Segment, x.Offset + x.ValueOffset, x.ValueLength, x);
-                    yield return atrr;
+                    yield return new NTFSIndexRootAttr(Segment, x.Offset + x.ValueOffset, x.ValueLength, x);
                 }
             }
         }
@@ -401,8 +398,7 @@ namespace NetFSTools
             {
                 if (x.Type == ATTR_TYPES.AT_INDEX_ALLOCATION)
                 {
-                    NTFSIndexBlockAttr atrr = new NTFSIndexBlockAttr(x);
-                    yield return atrr;
+                    yield return new NTFSIndexBlockAttr(x);
                 }
             }
 
