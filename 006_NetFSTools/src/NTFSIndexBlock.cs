@@ -10,12 +10,12 @@ namespace NetFSTools
 	{
 		private Segment		__Segment;
 
-		public NTFSIndexBlock( Segment XSeg , uint SectorSize , bool CloneSegment )
+		public NTFSIndexBlock( Segment Seg , uint SectorSize , bool CloneSegment )
 		{
 			if( CloneSegment )
-				__Segment = (Segment)XSeg.Clone();
+				__Segment = (Segment)Seg.Clone();
 			else
-				__Segment = XSeg;
+				__Segment = Seg;
 
 			if( (SectorSize & (SectorSize - 1)) != 0 )
 				throw new NTFSException( "Invalid sector size for index block: " + SectorSize.ToString());
@@ -35,7 +35,7 @@ namespace NetFSTools
 			if( ( EntriesOffset & 7) != 0 )
 				throw new NTFSException( "Index block entries misalignment" );
 
-			if( (ulong)EntriesOffset + 0x18 > (ulong)__Segment.Size )
+			if( (ulong)EntriesOffset + 0x18 > __Segment.Size )
 				throw new NTFSException( "Index block entries not in buffer" );
 
 			//
@@ -68,7 +68,7 @@ namespace NetFSTools
 		//
 		public IEnumerable<NTFSIndexEntry>	EnumEntries()
 		{
-			for( uint Pos = EntriesOffset + 0x18 ; (ulong)Pos + 0x10 < (ulong)__Segment.Size ; )
+			for( uint Pos = EntriesOffset + 0x18 ; (ulong)Pos + 0x10 < __Segment.Size ; )
 			{
 				INDEX_ENTRY_FLAGS	Flags = (INDEX_ENTRY_FLAGS)Marshal.ReadInt16( __Segment.Data , (int)Pos + 12 );
 				if( ( Flags & INDEX_ENTRY_FLAGS.INDEX_ENTRY_END ) == INDEX_ENTRY_FLAGS.INDEX_ENTRY_END )
@@ -77,7 +77,7 @@ namespace NetFSTools
 				NTFSIndexEntry	Entry = new NTFSIndexEntry( __Segment , Pos );
 				yield return Entry;
 
-				if( Entry.Length == 0 || (ulong)Pos + Entry.Length >= (ulong)__Segment.Size )
+				if( Entry.Length == 0 || (ulong)Pos + Entry.Length >= __Segment.Size )
 					break;
 				Pos += Entry.Length;
 			}

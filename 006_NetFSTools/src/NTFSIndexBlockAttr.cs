@@ -8,9 +8,9 @@ namespace NetFSTools
 	{
 		private NTFSNonResidentTransport		__Transport;
 
-		public NTFSIndexBlockAttr( NTFSNonResidentTransport trransport )
+		public NTFSIndexBlockAttr( NTFSNonResidentTransport ATransport )
 		{
-			__Transport = trransport;
+			__Transport = ATransport;
 		}
 
 		public IEnumerable<NTFSIndexBlock>	EnumIndexBlocks( IClusterSpace VolumeSpace , uint IndexBlockSize , uint SectorSize )
@@ -23,8 +23,7 @@ namespace NetFSTools
 				Segment	s = new Segment(IndexBlockSize);
 				Linearizer.ReadData(Pos,IndexBlockSize,s);
 
-				NTFSIndexBlock	Block = new NTFSIndexBlock(s,SectorSize,false);
-				yield return Block;
+				yield return new NTFSIndexBlock(s,SectorSize,false);
 			}
 		}
 		public IEnumerable<NTFSIndexEntry>	EnumEntries( IClusterSpace VolumeSpace , uint IndexBlockSize , uint SectorSize )

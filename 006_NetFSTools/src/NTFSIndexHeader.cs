@@ -147,7 +147,7 @@ namespace NetFSTools
         {
             get
             {
-                return new Segment(__Segment, __Offset  + 16, (UInt32)KeyLength);
+                return new Segment(__Segment, __Offset  + 16, KeyLength);
             }
         }
 

@@ -36,20 +36,20 @@ namespace NetFSTools
         {
             UInt32 off = __IndexHeader.EntriesOffset + 16;
 
-            NTFSIndexEntry xentry;
+            NTFSIndexEntry entry;
             while (off + 16 < __SizeLimit)
             {
-                xentry = new NTFSIndexEntry(__Segment, __Offset + off);
+                entry = new NTFSIndexEntry(__Segment, __Offset + off);
 
-                if ((xentry.Flags & INDEX_ENTRY_FLAGS.INDEX_ENTRY_END) == INDEX_ENTRY_FLAGS.INDEX_ENTRY_END)
+                if ((entry.Flags & INDEX_ENTRY_FLAGS.INDEX_ENTRY_END) == INDEX_ENTRY_FLAGS.INDEX_ENTRY_END)
                     break;
 
-                if (off + xentry.Length < __SizeLimit)
-                    yield return xentry;
+                if (off + entry.Length < __SizeLimit)
+                    yield return entry;
                 else
                     throw new NTFSException("Invalid indexEntry");
 
-                off += xentry.Length;
+                off += entry.Length;
             }
         }
 
