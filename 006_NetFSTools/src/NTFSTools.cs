@@ -50,8 +50,7 @@ namespace NetFSTools
 						// The index key is a file name attribute body, so it is wrapped from
 						// offset 0 of the key for KeyLength bytes, with the MFT reference of the
 						// indexed file.
-						NTFSFileNameAttr A = new NTFSFileNameAttr(entry.Key, 0, entry.KeyLength, entry.IndexedFileMFTRef );
-						yield return A;
+						yield return new NTFSFileNameAttr(entry.Key, 0, entry.KeyLength, entry.IndexedFileMFTRef );
 					}
 					foreach (NTFSIndexBlockAttr BlockAttr in IndexBlocks)
 					{
@@ -59,8 +58,7 @@ namespace NetFSTools
 						// The block and sector sizes passed here come from the constructor.
 						foreach(NTFSIndexEntry entry in BlockAttr.EnumEntries(VolumeSpace, __IndexBlockSize, __SectorSize))
 						{
-							NTFSFileNameAttr A = new NTFSFileNameAttr(entry.Key, 0, entry.KeyLength, entry.IndexedFileMFTRef );
-							yield return A;
+							yield return new NTFSFileNameAttr(entry.Key, 0, entry.KeyLength, entry.IndexedFileMFTRef );
 						}
 					}
 				}
@@ -224,12 +222,12 @@ namespace NetFSTools
 				//	Wishful thinking
 				if (StartPos >= __LoBufferedBit && StartPos < (__LoBufferedBit + __BufferedBits))
 				{
-					ulong Pos_ = 0;
-					// A find past __BufferedBits is stale data of an earlier window. Pos_ is
+					ulong WindowPos = 0;
+					// A find past __BufferedBits is stale data of an earlier window. WindowPos is
 					// relative to the window, so __LoBufferedBit is added back.
-					if (__BufferedSegment.FindBitFrom(StartPos - __LoBufferedBit, Value, ref Pos_) && Pos_ < __BufferedBits)
+					if (__BufferedSegment.FindBitFrom(StartPos - __LoBufferedBit, Value, ref WindowPos) && WindowPos < __BufferedBits)
 					{
-						Pos = Pos_ + __LoBufferedBit;
+						Pos = WindowPos + __LoBufferedBit;
 						return true;
 					}
 					// Continue searching from buffer bulk end
@@ -405,7 +403,7 @@ namespace NetFSTools
 		{
 			// A boot sector must end with the signature word at offset 510. This and the reads
 			// below assume Data holds at least one 512-byte sector.
-			if ((UInt16)Marshal.ReadInt16(Data.Data, 510) != (UInt16)0xAA55)
+			if ((UInt16)Marshal.ReadInt16(Data.Data, 510) != 0xAA55)
 			{
 				return EStructureValidationStatus.Invalid;
 			}
@@ -419,7 +417,7 @@ namespace NetFSTools
 			uint BytesPerSector = (UInt16)Marshal.ReadInt16(Data.Data, 11); /* U16: bytes per logical sector */
 			byte SectorsPerCluster = Marshal.ReadByte(Data.Data, 13);
 
-			uint BytesPerCluster = (uint)(BytesPerSector * SectorsPerCluster);
+			uint BytesPerCluster = BytesPerSector * SectorsPerCluster;
 			// Zero sizes would make the divisions below fail. Clusters larger than 64 KB are
 			// rejected as not FAT.
 			if ((BytesPerCluster > (64 * 1024)) || BytesPerSector == 0 || SectorsPerCluster == 0)
@@ -431,8 +429,7 @@ namespace NetFSTools
 			// Each root directory entry is 32 bytes; round up to whole sectors. 512 entries with
 			// 512-byte sectors give 16384 bytes, which is 32 sectors.
 			uint root_dir_sectors = ((root_dir_entries * 32) + BytesPerSector - 1) / BytesPerSector;
-			uint sectors_per_fat = (UInt16)Marshal.ReadInt16(Data.Data, 22);
-			uint fat_length = sectors_per_fat;
+			uint fat_length = (UInt16)Marshal.ReadInt16(Data.Data, 22);
 			// A zero 16-bit FAT size at offset 22 means the 32-bit size at offset 36 applies.
 			if (fat_length == 0)
 			{
@@ -455,9 +452,9 @@ namespace NetFSTools
 			// Data sectors are what is left after the reserved area, the root directory and all
 			// FAT copies. Divided by sectors per cluster, this gives the cluster count that
 			// decides the FAT type.
-			uint __Clusters = total_sectors - (resvd_sectors + root_dir_sectors + NumOfFATs * fat_length);
+			uint DataSectors = total_sectors - (resvd_sectors + root_dir_sectors + NumOfFATs * fat_length);
 			// This is the only real determining factor we need
-			FATClusters = __Clusters / SectorsPerCluster ;
+			FATClusters = DataSectors / SectorsPerCluster ;
 
 			return EStructureValidationStatus.LooksLike;
 		}
@@ -681,7 +678,7 @@ namespace NetFSTools
 			while(ClusterCount > 0)
 			{
 				// Normalize cluster
-				ulong CurrentCluster = StartCluster >> __LineBits;
+				ulong CurrentLine = StartCluster >> __LineBits;
 
 				// Search for existing windows
 				int FoundCacheIndex = -1;
@@ -690,7 +687,7 @@ namespace NetFSTools
 					// AccessCounter 0 marks a line that holds no valid data. This is needed
 					// because ClusterLineId starts at 0, and a fresh line would otherwise match
 					// line 0.
-					if (__Lines[i].ClusterLineId == CurrentCluster && __Lines[i].AccessCounter != 0)
+					if (__Lines[i].ClusterLineId == CurrentLine && __Lines[i].AccessCounter != 0)
 					{
 						FoundCacheIndex = i;
 						break;
@@ -742,7 +739,7 @@ namespace NetFSTools
 					{
 						// Always read a whole aligned line, or up to the target's end, so a later
 						// hit can serve any cluster in it.
-						__Target.ReadClusters(CurrentCluster << __LineBits, (uint)Math.Min(__ClustersPerLine, __Target.ClusterCount - (CurrentCluster << __LineBits)), __Lines[LRUCacheIndex].LineData);
+						__Target.ReadClusters(CurrentLine << __LineBits, (uint)Math.Min(__ClustersPerLine, __Target.ClusterCount - (CurrentLine << __LineBits)), __Lines[LRUCacheIndex].LineData);
 					}
 					catch 
 					{
@@ -752,7 +749,7 @@ namespace NetFSTools
 						throw;
 					}
 					__Lines[LRUCacheIndex].AccessCounter = 1;
-					__Lines[LRUCacheIndex].ClusterLineId = CurrentCluster;
+					__Lines[LRUCacheIndex].ClusterLineId = CurrentLine;
 					// Nothing is copied on a miss. The next loop pass finds this line and counts a
 					// hit, and this decrement cancels that hit so each miss is counted only once.
 					__CacheHits--; // Fake it to make a correct cache hit count
@@ -908,7 +905,6 @@ namespace NetFSTools
 	}
 	#endregion
 
-	#region File: NTFSTools.cs
 	#region NTFSException
 	/// <summary>
 	/// Exception thrown out by something in the NTFS parser
@@ -949,7 +945,7 @@ namespace NetFSTools
 			}
 			// The whole attribute record must fit inside the segment. The later accessors read
 			// within it without checking again.
-			if (((uint)AOffset + Length) > SizeOfSegment)
+			if ((AOffset + Length) > SizeOfSegment)
 			{
 				throw new NTFSException("Invalid attribute length: " + Length);
 			}
@@ -1133,8 +1129,7 @@ namespace NetFSTools
 		{
 			get
 			{
-				Int32 length = (Int32)Marshal.ReadInt32(Segment.Data, (int)Offset + 16);
-				return (UInt32)length;
+				return (UInt32)Marshal.ReadInt32(Segment.Data, (int)Offset + 16);
 			}
 		}
 		#endregion
@@ -1147,8 +1142,7 @@ namespace NetFSTools
 		{
 			get
 			{
-				Int16 input = (Int16)Marshal.ReadInt16(Segment.Data, (int)Offset + 20);
-				return (UInt16)input;
+				return (UInt16)Marshal.ReadInt16(Segment.Data, (int)Offset + 20);
 			}
 		}
 		#endregion
@@ -1176,6 +1170,5 @@ namespace NetFSTools
 		}
 		#endregion
 	}
-	#endregion
 	#endregion
 }
