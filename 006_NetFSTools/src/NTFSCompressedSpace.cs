@@ -56,26 +56,26 @@ namespace NetFSTools
 			if( ExtentIndex < 0 )
 				return -1;
 
-			Extent	E1 = Mapping[ExtentIndex];
-			if( E1.Tag == 0xfffffffffffffffe )
+			Extent	DataRun = Mapping[ExtentIndex];
+			if( DataRun.Tag == 0xfffffffffffffffe )
 				return 0;
 
 			if( ExtentIndex+ 1 >= Mapping.Count )
 				return 0; // last extent, not compressed
 
-			Extent	E2 = Mapping[ExtentIndex+1];
-			if( E2.Tag != 0xfffffffffffffffe ) // VCN_NOTALLOCATED
+			Extent	SparseRun = Mapping[ExtentIndex+1];
+			if( SparseRun.Tag != 0xfffffffffffffffe ) // VCN_NOTALLOCATED
 				return 0;
 				
-			ulong Delta = block_start_cluster - E1.VCN;
+			ulong Delta = block_start_cluster - DataRun.VCN;
 	
 			// number of clusters compressed
-			compressed_clusters = (ulong)E1.Length - Delta;
+			compressed_clusters = DataRun.Length - Delta;
 			if( compressed_clusters >= __CompressionBlockClusters )
 				return 0;
 	
 			// verify if the compressed and non compressed clusters are alligned on blocks
-			if( ((compressed_clusters+E2.Length) & __CompressionBlockMask ) != 0 )
+			if( ((compressed_clusters+SparseRun.Length) & __CompressionBlockMask ) != 0 )
 				return 0;
 	
 			//

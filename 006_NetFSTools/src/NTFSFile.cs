@@ -149,8 +149,7 @@ namespace NetFSTools
 				{
 					cs = new MappedClusterSpace(VolumeSpace, bsDesc.ExtentList);
 				}
-				ILinearSpace dst = new ClusterLinearizer(cs, bsDesc.Size);
-				return dst;
+				return new ClusterLinearizer(cs, bsDesc.Size);
 			}
 			else
 			{
@@ -162,8 +161,7 @@ namespace NetFSTools
 		{
 			foreach (NTFSDataStreamDescriptor desc in __StreamDescriptors.Values)
 			{
-				ILinearSpace _ret = DataStreamDescToLinearSpace(Space, desc);
-				yield return _ret;
+				yield return DataStreamDescToLinearSpace(Space, desc);
 			}
 		}
 
@@ -207,7 +205,7 @@ namespace NetFSTools
 			{
 				if (__BaseEntry != null)
 				{
-					return (object) __BaseEntry.MFTRef;
+					return __BaseEntry.MFTRef;
 				}
 				else
 				{
@@ -265,11 +263,11 @@ namespace NetFSTools
 							if (!FaultTolerant)
 								throw new NTFSException("File descriptor already contains stream with name " + rt.Name);
 							else
-								__StreamDescriptors[Guid.NewGuid().ToString()] = (NTFSDataStreamDescriptor) smDataDesc;
+								__StreamDescriptors[Guid.NewGuid().ToString()] = smDataDesc;
 						}
 						else
 						{
-							__StreamDescriptors[rt.Name] = (NTFSDataStreamDescriptor) smDataDesc;
+							__StreamDescriptors[rt.Name] = smDataDesc;
 						}
 						break;
 					case ATTR_TYPES.AT_INDEX_ROOT:
