@@ -223,18 +223,18 @@ namespace NetFSTools  {
             if (magic != NTFS_RECORD_TYPES.magic_INDX) {
                 return EStructureValidationStatus.Invalid;
             }
-            uint slack_ie_offset = (uint)Marshal.ReadInt32(Data.Data, 0x18);
+            uint entries_offset = (uint)Marshal.ReadInt32(Data.Data, 0x18);
             // Each of the three offsets in the header must be a multiple of 8, or the block is not
             // treated as an INDX record.
-            if ((slack_ie_offset & 7) != 0) {
+            if ((entries_offset & 7) != 0) {
                 return EStructureValidationStatus.Invalid;
             }
-            uint ieaoff = (uint)Marshal.ReadInt32(Data.Data, 0x1c);
-            if ((ieaoff & 7) != 0) {
+            uint index_length = (uint)Marshal.ReadInt32(Data.Data, 0x1c);
+            if ((index_length & 7) != 0) {
                 return EStructureValidationStatus.Invalid;
             }
-            uint buf_end_offset = (uint)Marshal.ReadInt32(Data.Data, 0x20);
-            if ((buf_end_offset & 7) != 0) {
+            uint allocated_size = (uint)Marshal.ReadInt32(Data.Data, 0x20);
+            if ((allocated_size & 7) != 0) {
                 return EStructureValidationStatus.Invalid;
             }
             // The 16-bit value at offset 6 is passed back as the tag for this record.
@@ -275,14 +275,14 @@ namespace NetFSTools  {
             if (magic == 0 || magic == NTFS_RECORD_TYPES.magic_INDX) {
                 return EStructureValidationStatus.Invalid;
             }
-            ushort flags = (ushort)Marshal.ReadInt16(Data.Data, 0x14);
-            // Any of the three lowest flag bits being set disqualifies the record.
-            if ((flags & 7) != 0) {
+            ushort attrs_offset = (ushort)Marshal.ReadInt16(Data.Data, 0x14);
+            // The attribute offset must be a multiple of 8.
+            if ((attrs_offset & 7) != 0) {
                 return EStructureValidationStatus.Invalid;
             }
-            uint usa_offset = (uint)Marshal.ReadInt32(Data.Data, 0x18);
-            // The offset read at 0x18 must be a multiple of 8.
-            if ((usa_offset & 7) != 0) {
+            uint bytes_in_use = (uint)Marshal.ReadInt32(Data.Data, 0x18);
+            // The bytes in use must be a multiple of 8.
+            if ((bytes_in_use & 7) != 0) {
                 return EStructureValidationStatus.Invalid;
             }
             // TagValue receives the record number at offset 0x2C so that records can be told
@@ -628,18 +628,17 @@ namespace NetFSTools  {
                 // Data bulk items describe only their own VCN range. Their space is therefore
                 // bounded to that range and is not merged with other pieces.
                 if (Item.RecoverInformation is NTFSBlockBuilder.NTFSDataBulkInformation) {
-                    NTFSNonResidentTransport NodataAttr = dataAttr as NTFSNonResidentTransport;
-                    if (NodataAttr == null) {
+                    NTFSNonResidentTransport NonResidentAttr = dataAttr as NTFSNonResidentTransport;
+                    if (NonResidentAttr == null) {
                         throw new Exception("Internal error: RecoverInformation conflicts with data description attribute.");
                     }
-                    ExtentList IReadExtents = NodataAttr.Extents;
-                    NTFSCompressedSpace space1 = new NTFSCompressedSpace(FSBlock.ClusterSpace, IReadExtents, CommonConstants.NTFS_DEFAULT_COMPRESSION_UNIT);
+                    ExtentList IReadExtents = NonResidentAttr.Extents;
+                    NTFSCompressedSpace BulkCompressedSpace = new NTFSCompressedSpace(FSBlock.ClusterSpace, IReadExtents, CommonConstants.NTFS_DEFAULT_COMPRESSION_UNIT);
                     // The cluster count is inclusive. For example, VCNs 16 to 31 give 16 clusters.
-                    BoundedClusterSpace space2 = new BoundedClusterSpace(space1, IReadExtents.LowestVCN, IReadExtents.HighestVCN - IReadExtents.LowestVCN + 1);
+                    BoundedClusterSpace BulkBoundedSpace = new BoundedClusterSpace(BulkCompressedSpace, IReadExtents.LowestVCN, IReadExtents.HighestVCN - IReadExtents.LowestVCN + 1);
                     // The linearizer trims the cluster space to the item's byte size, so any slack
                     // at the end of the last cluster is not returned.
-                    ClusterLinearizer space3 = new ClusterLinearizer(space2, Item.SizeValue);
-                    return space3;
+                    return new ClusterLinearizer(BulkBoundedSpace, Item.SizeValue);
                 }
                 if (dataAttr != null) {
                     ReadExtents = (dataAttr as NTFSNonResidentTransport).Extents;
@@ -651,10 +650,8 @@ namespace NetFSTools  {
                 
                 ReadExtents = __BuildBaseExtentList(DataBulks, FSBlock, Item, ReadExtents, Entry, Context);
 
-                NTFSCompressedSpace CompressedSpace = new NTFSCompressedSpace(FSBlock.ClusterSpace, ReadExtents, 4);
-                ClusterLinearizer Result = new ClusterLinearizer(CompressedSpace, Item.SizeValue);
-
-                return Result;
+                NTFSCompressedSpace CompressedSpace = new NTFSCompressedSpace(FSBlock.ClusterSpace, ReadExtents, CommonConstants.NTFS_DEFAULT_COMPRESSION_UNIT);
+                return new ClusterLinearizer(CompressedSpace, Item.SizeValue);
             }
         }
 
