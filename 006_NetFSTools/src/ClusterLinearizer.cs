@@ -32,7 +32,7 @@ namespace NetFSTools
         #region ILinearSpace Members
         public void ReadData(ulong start_pos, uint byte_count, Segment Destination)
         {
-            SpaceException.AssertParameters((ILinearSpace)this, start_pos, byte_count, Destination);
+            SpaceException.AssertParameters(this, start_pos, byte_count, Destination);
 
             // Splits the read into a partial head cluster, whole middle clusters and a partial
             // tail. For example, with 512-byte clusters, start 700 and count 1400, the parts are

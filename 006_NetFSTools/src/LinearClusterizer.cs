@@ -33,7 +33,7 @@ namespace NetFSTools
 
         public void ReadClusters(ulong StartCluster, uint ClusterCount, Segment Destination)
         {
-            SpaceException.AssertParameters((IClusterSpace)this, StartCluster, ClusterCount, Destination);
+            SpaceException.AssertParameters(this, StartCluster, ClusterCount, Destination);
             // The multiplication is done in 32 bits when ClusterSize is a uint, so large counts
             // times the cluster size wrap before reaching ReadData.
             __Target.ReadData(StartCluster * __ClusterSize, ClusterCount * __ClusterSize, Destination);

@@ -35,7 +35,7 @@ namespace NetFSTools
                 // the byte offset.
                 StructOffset *= __SectorSize;
 
-                __Context.Space.ReadData((ulong)StructOffset, (uint)s.Size, s);
+                __Context.Space.ReadData(StructOffset, (uint)s.Size, s);
 
                 NTFSFileEntry nfe = null;
 

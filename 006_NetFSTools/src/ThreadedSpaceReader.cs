@@ -110,7 +110,7 @@ namespace NetFSTools
 
                 if (GetNewBuffer)
                 {
-                    buf = (Segment)__FreeBuffers.Dequeue();
+                    buf = __FreeBuffers.Dequeue();
                 }
                 
                 // Null comes from the stop path (seen at the loop head) or when no buffer came back
