@@ -119,20 +119,20 @@ namespace NetFSTools
 
 						if (PossiblyBadStructure.GetValidator(__ScannerContext) is IFileInformationProvider)
 						{
-							IFileInformationProvider P = (IFileInformationProvider)PossiblyBadStructure.GetValidator(__ScannerContext);
+							IFileInformationProvider InfoProvider = (IFileInformationProvider)PossiblyBadStructure.GetValidator(__ScannerContext);
 
 							bool bIsDirectory = false;
-							bool bIsLink = false;
+							bool bIsDeleted = false;
 							string Name = null;
 							ulong Start = 0;
-							uint Size = 0;
-							uint Padding = __Granularity;
+							uint ClusterSize = 0;
+							uint SkipBytes = __Granularity;
 							int ValidatorIndex = -1;
 								
 
-							if (P.GetFileBaseInformation(Buffer, i, __ScannerContext, ref bIsDirectory, ref bIsLink, ref Name, ref Start, ref Size, ref Padding, ref ValidatorIndex))
+							if (InfoProvider.GetFileBaseInformation(Buffer, i, __ScannerContext, ref bIsDirectory, ref bIsDeleted, ref Name, ref Start, ref ClusterSize, ref SkipBytes, ref ValidatorIndex))
 							{
-								if (Name != null && !bIsLink && Size != 0 && Start != 0 && ValidatorIndex >= 0)
+								if (Name != null && !bIsDeleted && ClusterSize != 0 && Start != 0 && ValidatorIndex >= 0)
 								{
 									if (!bIsDirectory && __ScannerContext.Validators[ValidatorIndex] is BaseFileSignatureValidator)
 										__AddFileInformation(ValidatorIndex, (uint)(Start / __ScannerContext.SectorSize));
@@ -173,8 +173,6 @@ namespace NetFSTools
 			ulong Dummy2 = 0;
 
 			SetupActionAndIncrement("Scanning drive");
-
-			List<FSStructureValidator> Dummy3 = __ScannerContext.Validators;
 
 			Dummy2 = __ScannedSpace.Size;
 

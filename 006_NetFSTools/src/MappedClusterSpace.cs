@@ -27,7 +27,7 @@ namespace NetFSTools
 				throw new SpaceException( "Invalid destination buffer size" );
 
 			ulong	Cluster = StartCluster;
-			uint	SourcePos	= 0;
+			uint	DestinationPos	= 0;
 
 			while( ClusterCount > 0 )
 			{
@@ -51,8 +51,8 @@ namespace NetFSTools
 				// sanity check
 				//
 				ulong	SkipClusters = Cluster - Ext.VCN;
-				if( SkipClusters + ClustersToRead > (ulong)Ext.Length )
-					ClustersToRead = (ulong)Ext.Length - SkipClusters;
+				if( SkipClusters + ClustersToRead > Ext.Length )
+					ClustersToRead = Ext.Length - SkipClusters;
 
 				//
 				// read cluster
@@ -60,15 +60,15 @@ namespace NetFSTools
 				uint	BytesToRead = (uint) ClustersToRead * BytesPerCluster;
 
                 if (Ext.Tag == 0xfffffffffffffffe)
-					Destination.FillZero( SourcePos , BytesToRead );
+					Destination.FillZero( DestinationPos , BytesToRead );
 				else
 				{
-					__Target.ReadClusters( Ext.Tag + SkipClusters , (uint) ClustersToRead, new Segment( Destination , SourcePos ) );
+					__Target.ReadClusters( Ext.Tag + SkipClusters , (uint) ClustersToRead, new Segment( Destination , DestinationPos ) );
 				}
 
 				ClusterCount	-= (uint)ClustersToRead;
 				Cluster			+= ClustersToRead;
-				SourcePos		+= BytesToRead;
+				DestinationPos		+= BytesToRead;
 			}
 		}		
 

@@ -157,25 +157,25 @@ namespace NetFSTools
 			// Compute the slice id
 			// If the operation has the same first cluster id, as
 			// The current part, we should check for data in the next part
-			int __CurrentSliceId=(int)((long)StartCluster/__FileSliceSize);
-			long __CurrentSliceStart=__CurrentSliceId*__FileSliceSize;
-			long __CurrentSliceEnd=__CurrentSliceId*__FileSliceSize+__FileSliceSize-1;
-			int partIterator=__CurrentSliceId;
+			int currentSliceId=(int)((long)StartCluster/__FileSliceSize);
+			long currentSliceStart=currentSliceId*__FileSliceSize;
+			long currentSliceEnd=currentSliceId*__FileSliceSize+__FileSliceSize-1;
+			int partIterator=currentSliceId;
 			// Convert clusters to bytes
 			long startPos=((long)StartCluster)*__DefaultClusterSize;
 			long bytesLeft=(long)ClusterCount*__DefaultClusterSize;
-			bool isFirstCiteration=false;
+			bool readFinished=false;
 			// The loop goes until the request finishes inside one slice; the else branch only
 			// moves the current slice to the one that holds startPos.
-			while(!isFirstCiteration || bytesLeft>0)
+			while(!readFinished || bytesLeft>0)
 			{
 				// Check if new cluster is beyond the current slice
-				if(startPos>=__CurrentSliceStart && startPos<=__CurrentSliceEnd)
+				if(startPos>=currentSliceStart && startPos<=currentSliceEnd)
 				{
 					// After first iteration we must open the next slice
 					long offsetInCurrentSlice=startPos%__FileSliceSize;
 					// Check if the remaining data is in this slice
-					if(startPos+bytesLeft<=__CurrentSliceEnd+1)
+					if(startPos+bytesLeft<=currentSliceEnd+1)
 					{
 						SliceSpace currentSlice;
 						currentSlice=__Slices[partIterator];
@@ -183,18 +183,18 @@ namespace NetFSTools
 						{
 							string currentSliceFileName=GetFileName(__FileName,partIterator);
 							currentSlice=__Slices[partIterator]=new SliceSpace
-								(currentSliceFileName,1,__CurrentSliceStart,__CurrentSliceEnd);
+								(currentSliceFileName,1,currentSliceStart,currentSliceEnd);
 						}
 					
 						currentSlice.Space.ReadClusters
 							((ulong)offsetInCurrentSlice,(uint)bytesLeft,Destination);
-						isFirstCiteration=true;
+						readFinished=true;
 						return;
 					}
 					// Else we must put a part of data in the next slice
 					else
 					{
-						long sectorsInThisSlice=__CurrentSliceEnd+1-startPos;
+						long bytesInThisSlice=currentSliceEnd+1-startPos;
 						// Create new slice, if needed
 						SliceSpace currentSlice;
 						currentSlice=__Slices[partIterator];
@@ -203,16 +203,16 @@ namespace NetFSTools
 							string currentSliceFileName=GetFileName(__FileName,partIterator);
 							currentSlice=__Slices[partIterator]=new SliceSpace
 								(currentSliceFileName,1,
-								 __CurrentSliceStart,__CurrentSliceEnd);
+								 currentSliceStart,currentSliceEnd);
 						}
 
 						currentSlice.Space.ReadClusters
-							((ulong)offsetInCurrentSlice,(uint)sectorsInThisSlice,Destination);
+							((ulong)offsetInCurrentSlice,(uint)bytesInThisSlice,Destination);
 						// The rest of the data goes into the destination after the part that was
 						// just read.
-						Destination=new Segment(Destination, (uint)sectorsInThisSlice);
-						bytesLeft-=sectorsInThisSlice;
-						startPos+=sectorsInThisSlice;
+						Destination=new Segment(Destination, (uint)bytesInThisSlice);
+						bytesLeft-=bytesInThisSlice;
+						startPos+=bytesInThisSlice;
 					}
 				}
 				else
@@ -220,8 +220,8 @@ namespace NetFSTools
 					// This recomputes the slice bounds from startPos, so the next pass takes the
 					// first branch.
 					partIterator=(int)(startPos/__FileSliceSize);
-					__CurrentSliceEnd=partIterator*__FileSliceSize+__FileSliceSize-1;
-					__CurrentSliceStart=partIterator*__FileSliceSize;
+					currentSliceEnd=partIterator*__FileSliceSize+__FileSliceSize-1;
+					currentSliceStart=partIterator*__FileSliceSize;
 				}
 			}
 		}

@@ -82,9 +82,9 @@ namespace NetFSTools
 
             // One cluster is read as one sector, so this assumes the space's cluster is a single
             // disk sector.
-            Segment _s = new Segment(DiskSpace.ClusterSize);
-            DiskSpace.ReadClusters(AbsoluteMbrSector, 1, _s);
-            MBR mbr = new MBR(_s);
+            Segment Sector = new Segment(DiskSpace.ClusterSize);
+            DiskSpace.ReadClusters(AbsoluteMbrSector, 1, Sector);
+            MBR mbr = new MBR(Sector);
 
             // One bad record anywhere in the chain throws and ends the whole enumeration,
             // including partitions not yet yielded.
@@ -110,13 +110,13 @@ namespace NetFSTools
 
                         // The container is yielded before its contents, so callers see an extended
                         // partition ahead of the logical partitions inside it.
-                        yield return (PartitionInfo)pi; // append complete information on the found partition
+                        yield return pi; // append complete information on the found partition
 
                         // Link entries in nested records count from the start of this extended
                         // partition, as under the 0x0F scheme.
                         foreach (PartitionInfo ep in __EnumPartitionsRecursive(DiskSpace, AbsoluteMbrSector + PE.starting_sector,
                             AbsoluteMbrSector + PE.starting_sector, PartitionAddressScheme.pas0F, VisitedSectors))
-                            yield return (PartitionInfo)ep;
+                            yield return ep;
                     }
                     else
                     {
@@ -126,13 +126,13 @@ namespace NetFSTools
                         pi.PartitionType = EPartitionType.ExtendedPartition;
                         pi.Status = EPartitionStatus.Good;
 
-                        yield return (PartitionInfo)pi; // append complete information on the found partition
+                        yield return pi; // append complete information on the found partition
 
                         // Under the 0x0F scheme each logical record's start is taken from the base
                         // of the outermost extended partition, not from the current record.
                         foreach (PartitionInfo ep in __EnumPartitionsRecursive(DiskSpace, ExtendedBaseSector + PE.starting_sector,
                             ExtendedBaseSector, AddressScheme, VisitedSectors))
-                            yield return (PartitionInfo)ep;
+                            yield return ep;
                     }
                     continue;
                 }
@@ -145,14 +145,14 @@ namespace NetFSTools
                     pi.StartingSector = AbsoluteMbrSector + PE.starting_sector;
                     pi.Status = EPartitionStatus.Good;
 
-                    yield return (PartitionInfo)pi; // append complete information on the found partition
+                    yield return pi; // append complete information on the found partition
 
                     // A 0x0F entry fixes the extended base for everything below it: both the
                     // record to read and the base passed down are its absolute start, e.g. record
                     // at 0 with start 2048 gives base 2048.
                     foreach (PartitionInfo ep in __EnumPartitionsRecursive(DiskSpace, AbsoluteMbrSector + PE.starting_sector,
                         AbsoluteMbrSector + PE.starting_sector, PartitionAddressScheme.pas0F, VisitedSectors))
-                        yield return (PartitionInfo)ep;
+                        yield return ep;
 
                     continue;
                 }
@@ -168,13 +168,13 @@ namespace NetFSTools
                 info.SectorCount = PE.sectors_count;
 
                 // convert partition type to our internal format
-                EPartitionType __pt;
-                EPartitionStatus __status;
-                __PartitionByte2TypeStatus(PE.partition_type, out __pt, out __status);
-                info.PartitionType = __pt;
-                info.Status = __status;
+                EPartitionType partitionType;
+                EPartitionStatus status;
+                __PartitionByte2TypeStatus(PE.partition_type, out partitionType, out status);
+                info.PartitionType = partitionType;
+                info.Status = status;
 
-                yield return (PartitionInfo)info;
+                yield return info;
             };
         }
 
@@ -184,7 +184,7 @@ namespace NetFSTools
             // Reading starts at sector 0 with the standard scheme; the first 0x0F entry switches
             // nested records to the combined one.
             foreach (PartitionInfo pi in __EnumPartitionsRecursive(DiskSpace, 0, 0, PartitionAddressScheme.pasStandard))
-                yield return (PartitionInfo)pi; // append complete information on the found partition
+                yield return pi; // append complete information on the found partition
         }
     };
 }
