@@ -107,14 +107,13 @@ namespace NetFSTools
 		{
 			ulong remain=Space.Size;
 			Segment buf=new Segment(64*1024);
-			ulong pos=0;
 
 			uint toRead=(uint)buf.Size;
 			if(toRead>remain)
 			{
 				toRead=(uint)remain;
 			}
-			Space.ReadData(pos,toRead,buf);
+			Space.ReadData(0,toRead,buf);
 		}
 
 		private void ReadAllFileStreams(NTFSFile file, NTFS_FS volume)
@@ -326,13 +325,12 @@ namespace NetFSTools
 			try
 			{
 				SetupPercent(0);
-				// The numbers given are MFT record numbers of NTFS system files; 5 is the root
-				// directory.
+				// The numbers given are MFT record numbers of NTFS system files.
 				CheckFile(volume,0,"$MFT",true,new string[]{""});
 				if(IsStopping)
 					return;
 				SetupPercent(10);
-				CheckFile(volume,5,".",false,new string[0]);
+				CheckFile(volume,NTFSConsts.NTFS_ENTRY_ROOT_DIRECTORY,".",false,new string[0]);
 				if(IsStopping)
 					return;
 				SetupPercent(20);

@@ -88,8 +88,7 @@ namespace NetFSTools
 			Segment Buf=new Segment(512);
 			if(WinATAReadIdentifySector(DeviceName,Buf.Data))
 			{
-				IdSector IdBlk=(IdSector)Marshal.PtrToStructure(Buf.Data,typeof(IdSector));
-				return IdBlk;
+				return (IdSector)Marshal.PtrToStructure(Buf.Data,typeof(IdSector));
 			}
 			throw 
 				new Exception(
